@@ -57,10 +57,7 @@ internal static class Caravans
             {
                 // A new world means a new ECS: every memoised query, ref and proxy points at the old
                 // one.
-                Queries.Reset();
-                Doomed.Reset();
-                Proxies.Reset();
-                Starter.TrialReset();
+                WorldState.Reset();
                 _world = w;
                 return w;
             }
@@ -264,7 +261,7 @@ internal static class Caravans
         var frozen = Settings.IconOnFrozen.Value;
         foreach (var c in containers)
         {
-            result.Add(new(c.Route, c.Entity, c.Pos, new(() => L.T("note.loot")), false, loot, Entity.Null, null, "loot"));
+            result.Add(new(c.Route, c.Entity, c.Pos, new(lang => L.T(lang, "note.loot")), false, loot, Entity.Null, null, "loot"));
         }
         foreach (var cart in carts)
         {
@@ -278,13 +275,13 @@ internal static class Caravans
             var status = cart.Status;
             // Declared inside the loop, so each cart's note captures its own progress and status.
             // The text is built only when the LateText is read.
-            string Stop()
+            string Stop(Lang lang)
             {
-                var text = Routes.StopText(progress);
+                var text = Routes.StopText(lang, progress);
                 return text.Length <= 0 ? "" : ", " + text;
             }
-            string Note() => L.T("note.moving", Stop());
-            string Frozen() => L.T("note.frozen", status, Stop());
+            string Note(Lang lang) => L.T(lang, "note.moving", Stop(lang));
+            string Frozen(Lang lang) => L.T(lang, "note.frozen", status, Stop(lang));
             // Plain text for State, e.g. "moving stop " followed by progress.Log, or "frozen
             // (status) stop ...".
             var stop = progress is null ? "" : " stop " + progress.Log;
@@ -316,7 +313,7 @@ internal static class Caravans
             // The miss is cached too, so it is warned about once.
             if (t == null)
             {
-                Plugin.Warn($"{Plugin.Name}: game type {typeName} not found");
+                Plugin.Warn($"{MyPluginInfo.PLUGIN_NAME}: game type {typeName} not found");
             }
         }
         if (hit.Item1 == null || e == Entity.Null || !em.Exists(e) || !em.HasComponent(e, hit.Item2))
@@ -368,13 +365,13 @@ internal static class Caravans
 
     public static float Dist2(float3 a, float3 b) => math.distance(new float2(a.x, a.z), new float2(b.x, b.z));
 
-    public static string Direction(float dx, float dz)
+    public static string Direction(Lang lang, float dx, float dz)
     {
         // North is +z; degrees clockwise from it.
         var angle = (Math.Atan2(dx, dz) * 180.0 / Math.PI + 360.0) % 360.0;
         // Rounds to the nearest of eight 45° sectors and wraps: 350° gives 7.78, rounded to 8, so
         // sector 0. dx -1, dz 0 gives -90°, shifted to 270°, so sector 6.
-        return L.T("dir." + (int)Math.Round(angle / 45.0) % 8);
+        return L.T(lang, "dir." + (int)Math.Round(angle / 45.0) % 8);
     }
 
     public record Found(Kind Kind, string Route, Entity Entity, float3 Pos, bool Empty, bool Frozen, string? Status, Entity Patrol, Progress? Stops, bool Orphan);

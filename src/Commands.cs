@@ -25,7 +25,7 @@ namespace CarriageTracker;
 public class Commands
 {
     /// <summary>The world and its prefabs, or nulls with an answer to the player if the game is not up yet.</summary>
-    private static bool Ready(ChatCommandContext ctx, out EntityManager em, out PrefabCollectionSystem? prefabs)
+    internal static bool Ready(ChatCommandContext ctx, out EntityManager em, out PrefabCollectionSystem? prefabs)
     {
         var lang = Lang.Of(ctx);
         em = default;
@@ -192,7 +192,7 @@ public class Commands
             me += L.T(lang, "act.next", L.Act(lang, act.Opened), L.Act(lang, act.ByVBlood));
         // The level line is added only when the mode isn't V Blood only and the level isn't
         // already named in the act.bylevel text.
-        if (Settings.PlayerActMode != PlayerActMode.VBlood && !act.ByLevel && act.Level > 0)
+        if (Settings.PlayerActMode != PlayerActBy.VBlood && !act.ByLevel && act.Level > 0)
             me += L.T(lang, "act.level", act.Level);
         ctx.Reply(me);
 
@@ -347,7 +347,7 @@ public class Commands
         if (number < 1 || number > all.Count) { ctx.Reply(L.T(lang, "start.bad", number)); return; }
 
         // The number picks from the same Routes.All order that .cv routes shows.
-        ctx.Reply(Starter.Start(lang, em, all[number - 1], ctx.Event.SenderUserEntity, takeMine: false));
+        ctx.Reply(Starter.Start(lang, em, all[number - 1], ctx.Event.SenderUserEntity));
     }
 
     [Command("startstatus", shortHand: "ss", description: "How the started caravans are doing", adminOnly: true)]

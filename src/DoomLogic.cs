@@ -7,12 +7,6 @@
 namespace CarriageTracker;
 
 /// <summary>
-/// One step on the escalation ladder for a marker that will not become a carriage
-/// icon: wait, reload the whole layer once, or stop and say as much in the log.
-/// </summary>
-public enum DoomStep { Wait, Retry, GiveUp }
-
-/// <summary>
 /// Decides what to do about a stuck marker, given how long it has been stuck and
 /// how far along the ladder the mod already is. Stuck first, reload at
 /// RetryAfter, give up at GiveUpAfter. A marker that disappears meanwhile

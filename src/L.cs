@@ -16,7 +16,7 @@ namespace CarriageTracker;
 /// <remarks>
 /// Each item is a key and its text. A key missing in Russian falls back to the English text.
 /// </remarks>
-internal static class L
+internal static partial class L
 {
     /// <summary>Is there a translation for this language.</summary>
     public static bool Known(string lang) => lang is "en" or "ru";

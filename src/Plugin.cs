@@ -25,8 +25,8 @@ namespace CarriageTracker
         // five seconds. Write each error once, and afterwards count it for ten
         // minutes, because the file can't grow all night.
         private static readonly System.TimeSpan RepeatWindow = System.TimeSpan.FromMinutes(10);
-        private static readonly Dictionary<string, (System.DateTime Start, int Repeats)> Seen = new();
-        internal static long Repeats;
+        private static readonly RepeatLog Seen = new(RepeatWindow);
+        internal static long Repeats => Seen.Skipped;
 
         internal static bool HasBloodcraft
         {
@@ -53,35 +53,19 @@ namespace CarriageTracker
             // Type and message are part of the key, so the same exception type with a different
             // message is logged on its own.
             var key = $"{where}|{e.GetType().FullName}|{e.Message}";
-            var now = System.DateTime.UtcNow;
-            if (Seen.TryGetValue(key, out var s) && now - s.Start < RepeatWindow)
-            {
-                Seen[key] = (s.Start, s.Repeats + 1);
-                Repeats++;
-                return;
-            }
-            // Expired entries are pruned only once the table reaches 100 keys, not on every call.
-            if (Seen.Count >= 100)
-            {
-                foreach (var k in new List<string>(Seen.Keys))
-                {
-                    if (now - Seen[k].Start >= RepeatWindow) Seen.Remove(k);
-                }
-            }
-            // Every key here is still inside its window, so this error is counted but never
-            // written.
-            if (Seen.Count >= 100)
-            {
-                // A hundred distinct errors at once: only count them, so the
-                // memory stays tidy.
-                Repeats++;
-                return;
-            }
+            // A hundred distinct errors at once are only counted, so the memory stays tidy.
+            if (!Seen.Report(key, System.DateTime.UtcNow, out var repeated)) return;
             // This starts a new window. Example: first at 10:00, then 30 repeats, then again at
-            // 10:12 prints "30 more times in the last 12 min".
-            Seen[key] = (now, 0);
-            var repeat = s.Repeats > 0 ? $" (the same error {s.Repeats} more times in the last {System.Math.Round((now - s.Start).TotalMinutes)} min)" : "";
+            // 10:12 prints "30 more times since it was last written".
+            var repeat = repeated > 0 ? $" (the same error {repeated} more times since it was last written)" : "";
             Error($"{where}{repeat}: {e}");
+        }
+
+        // Errors that repeated and then went quiet for a window get their count written.
+        internal static void FlushRepeats()
+        {
+            foreach (var (key, count) in Seen.Flush(System.DateTime.UtcNow))
+                Error($"{key.Replace('|', ' ')}: the same error {count} more times after it was last written, then it stopped");
         }
 
         internal static void Trace(string message)

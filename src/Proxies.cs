@@ -91,9 +91,9 @@ internal static class Proxies {
     static MarkerFacts FactsOf(EntityManager em, PrefabCollectionSystem prefabs, Entity p,
         HashSet<int> kinds) =>
         new(
-            Mine: MadeAt.ContainsKey(Key(p)),
+            MadeHere: MadeAt.ContainsKey(Key(p)),
             // Not made by us, but requesting or carrying one of our kinds.
-            Foreign: !MadeAt.ContainsKey(Key(p)) && (RequestsOneOf(em, p, kinds) || CarriesOneOf(em, p, kinds)),
+            OneOfOurs: !MadeAt.ContainsKey(Key(p)) && (RequestsOneOf(em, p, kinds) || CarriesOneOf(em, p, kinds)),
             SpawnerOf(em, prefabs, em.GetComponentData<SpawnedBy>(p).Value),
             // filled in by Sync
             Covered: false, Wanted: false, CurrentKind: false, Moved: false);
@@ -212,7 +212,7 @@ internal static class Proxies {
         foreach (Entity e in icons) {
             if (IsDying(e)) continue; // already queued; it must not be counted or queued twice
             IconKind kind = Icons.KindOf(em.GetComponentData<PrefabGUID>(e).GuidHash, kinds);
-            if (kind == IconKind.None) continue;
+            if (kind == IconKind.Other) continue;
             Entity parent = em.GetComponentData<Attach>(e).Parent;
             // A Null or vanished parent counts as gone; IconLogic.Orphan then decides, per kind,
             // whether that makes the icon an orphan.
@@ -356,17 +356,6 @@ internal static class Proxies {
     /// Tallies of dropped proxies per DropWhy, filled through Icons.Count in Destroy.
     /// </summary>
     internal static readonly Dictionary<DropWhy, long> DroppedBy = [];
-}
-
-// Globalizes the icons of our pending proxies just before MapIconSpawnSystem updates.
-[HarmonyLib.HarmonyPatch(typeof(MapIconSpawnSystem), "OnUpdate")]
-internal static class MapIconSpawnPatch {
-    public static void Prefix() {
-        if (!Proxies.HasPending) return; // the icon check must cost nothing on every other frame
-        // An exception is reported through Plugin.Fail instead of escaping into
-        // MapIconSpawnSystem's update.
-        try { Proxies.GlobalizeNewIcons(); } catch (Exception ex) { Plugin.Fail("CarriageTracker icons", ex); }
-    }
 }
 
 // Destroying an entity is not immediate, and one destroy is not proof that it goes. So an

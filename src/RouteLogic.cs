@@ -1,34 +1,5 @@
 namespace CarriageTracker; // Classification and pick rules for trade caravan routes.
 
-/// <summary>Where a route is in its cycle, from the game's own state machines.</summary>
-public enum RouteState
-{
-  Empty,         // No units in the cached party.
-  AtEnd,         // Waiting to despawn at the end of its cycle.
-  FrozenLeftover, // Map says no units, but the cached party still has some.
-  Running,       // The mod owns it.
-  OnRoad,        // A cart is still standing.
-  CartLost,      // Cart gone on a route that is not a loop.
-  LoopLeftover,  // Loop route, cart gone, units still on the map.
-  Failed,        // The route failed recently.
-}
-
-/// <summary>Position on a route's stop list.</summary>
-public sealed record Progress(int Index, int Start, int Count, bool Loop = false)
-{
-  public bool AtStart => Index == Start;
-  public bool AtLast => !Loop && Count > 0 && Index == Count - 1;
-  public int Number => Index + 1;
-  /// <summary>
-  /// With Index 2 and Count 5, two stops are left. Loops and unknown counts give 0.
-  /// </summary>
-  public int Left => Loop || Count <= 0 ? 0 : System.Math.Max(0, Count - 1 - Index);
-  /// <summary>
-  /// Index 2 of 5 shows "3/5". An unknown count shows "3/?".
-  /// </summary>
-  public string Log => (Count > 0 ? $"{Number}/{Count}" : $"{Number}/?") + (Loop ? " loop" : "");
-}
-
 public sealed record RouteSnap(string Key, string Move, string Spawner, Progress Stops, int Units, int UnitsOnMap, int Carts, bool Running, bool FailedRecently, string Id = null)
 {
   public bool AtEndState => Move == "WaitForDespawn";
@@ -38,9 +9,6 @@ public sealed record RouteSnap(string Key, string Move, string Spawner, Progress
   /// <summary>Stable identity; falls back to the key when no id is set.</summary>
   public string Ident => Id ?? Key;
 }
-
-/// <summary>Coarse bucket for the backlog summary and the pick order.</summary>
-public enum PickGroup { AtStart = 0, AtEnd = 1, Midway = 2 }
 
 public static class RouteLogic
 {

@@ -231,7 +231,7 @@ internal static class Routes
         // The patrol type is compared by name; any type other than Sequential counts as
         // non-linear.
         bool linear = s.PatrolType.ToString() == "Sequential";
-        return new Progress(s.CurrentBusStopIndex, s.StartBusStopIndex, StopCount(em, patrol), linear);
+        return new Progress(s.CurrentBusStopIndex, s.StartBusStopIndex, StopCount(em, patrol), !linear);
     }
 
     /// <summary>

@@ -21,16 +21,6 @@ public sealed class RunState
   public DateTime AtEndSince;        // When the run was first seen at its end; zero otherwise.
 }
 
-public enum RunEnd
-{
-  None,
-  Done,          // No units remain.
-  NoSpawn,       // Nothing spawned within the spawn timeout.
-  StuckAtEnd,    // At its end for longer than EndGrace.
-  Timeout,       // Ran longer than the maximum run time.
-  LoopCartLost,  // A loop lost its cart.
-}
-
 /// <summary>Decisions from one look at the squad.</summary>
 public sealed class SquadStep
 {
@@ -39,13 +29,6 @@ public sealed class SquadStep
   public readonly List<(int, int)> Replacements = new(); // Accepted while LostAny only.
   public readonly List<(int, int)> OverLimit = new();    // Over the squad limit.
   public readonly List<(int, int)> Remaining = new();    // Already known or accepted.
-}
-
-public enum WakeStep
-{
-  Wait,          // Not ready yet: check again.
-  Arm,           // Parked for WakeSettle.
-  GiveUp,        // Not parked by WakeMax.
 }
 
 public static class RunLogic

@@ -564,7 +564,7 @@ namespace CarriageTracker
                                                    r.Auto ? L.T(lang, "status.auto", L.Act(lang, r.Act)) : "", info,
                                                    Math.Round((DateTime.UtcNow - r.State.Started).TotalMinutes)));
             }
-            return ChatLines.Pack(lines);
+            return ChatLines.Pack(lines, "; ");
         }
 
         // ──────────────────────────────────────────────────────── update
