@@ -132,7 +132,7 @@ namespace ProjectM
                 var e = Patrol(em, new float3(x, 0, z), new[] { new PrefabGUID(GuidOf(HorsePrefix + key)), guard, guard, guard, guard },
                     new UnitCompositionSpawner { PlayerRange = new float2(0, 90), RespawnTimeModifier = 1, MinRespawnTime = 1000, MaxRespawnTime = 2700 });
                 em.AddComponent<StoreSubSceneEntity>(e);
-                Seed(em, e, key);
+                Seed(em, prefabs, e, key);
             }
             foreach (var (x, z) in new[] { (-1000f, -1000f), (-500f, -2500f), (1000f, 400f) })
             {
@@ -162,16 +162,23 @@ namespace ProjectM
         }
 
         /// <summary>
-        /// A world that has run before: one route was left mid-way, one stands at its last stop, and
-        /// one still has the settings of a start that an earlier run of the mod didn't give back.
+        /// A world that has run before: one caravan is on the road, one route was left mid-way, one
+        /// stands at its last stop, and one still has the settings of a start that an earlier run of
+        /// the mod didn't give back.
         /// </summary>
-        static void Seed(EntityManager em, Entity patrol, string key)
+        static void Seed(EntityManager em, PrefabCollectionSystem prefabs, Entity patrol, string key)
         {
             var gp = em.GetComponentData<GlobalPatrolState>(patrol);
             var sp = em.GetComponentData<UnitCompositionSpawner>(patrol);
             var stops = em.GetBuffer<PatrolBusStopNode>(patrol);
             switch (key)
             {
+                case "MilitiaIron":
+                    gp.CurrentBusStopIndex = gp.TargetBusStopIndex = 2;
+                    sp.SpawnerState = SpawnerState.Spawned;
+                    em.SetComponentData(patrol, new MovePatrolState { Status = PatrolMoveStatus.Moving });
+                    PatrolSystem.Spawn(em, prefabs, patrol, stops[2].Position);
+                    break;
                 case "BanditPlank":
                     gp.CurrentBusStopIndex = gp.TargetBusStopIndex = 3;
                     sp.RespawnTime = 1000;

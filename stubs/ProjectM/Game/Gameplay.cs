@@ -74,7 +74,7 @@ namespace ProjectM.Gameplay.Systems
                 if (sp.SpawnerState == SpawnerState.WaitingForSpawn && now >= sp.RespawnTime
                     && Place.PlayerNear(em, Place.Of(em, source), sp.PlayerRange.y))
                 {
-                    squad = Spawn(em, patrol, Place.Of(em, source));
+                    squad = Spawn(em, World.GetExistingSystemManaged<PrefabCollectionSystem>(), patrol, Place.Of(em, source));
                     sp.SpawnerState = SpawnerState.Spawned;
                     if (move.Status == PatrolMoveStatus.Idle) move.Status = PatrolMoveStatus.WaitingForPath;
                 }
@@ -139,9 +139,8 @@ namespace ProjectM.Gameplay.Systems
             i == 0 ? float3.zero : new float3(MathF.Cos(i * 1.2566f) * 5f, 0, MathF.Sin(i * 1.2566f) * 5f);
 
         /// <summary>One group of the composition, at the position; a carriage horse brings its cart.</summary>
-        List<Entity> Spawn(EntityManager em, Entity patrol, float3 pos)
+        internal static List<Entity> Spawn(EntityManager em, PrefabCollectionSystem prefabs, Entity patrol, float3 pos)
         {
-            var prefabs = World.GetExistingSystemManaged<PrefabCollectionSystem>();
             var groups = em.GetBuffer<UnitCompositionGroupEntry>(patrol);
             var entries = em.GetBuffer<UnitCompositionGroupUnitEntry>(patrol);
             var group = groups[Rng.Next(groups.Length)];
