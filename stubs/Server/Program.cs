@@ -1,7 +1,8 @@
 // The host's part, standing in for the dedicated server with BepInEx: it lays out the folder given
 // to it, makes the server world, loads the plug-in, runs frames at a steady rate and takes typed
 // lines. A line starting with "." is the current player's chat line; other words play the players:
-//   join <name> [admin], leave, as <name>, go <x> <z>, drink <V Blood>, rob, take, wait <seconds>, quit
+//   join <name> [admin], leave, as <name>, go <x> <z>, drink <V Blood>, rob, take, wait <seconds>,
+//   restart, quit
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
@@ -43,7 +44,12 @@ for (long frame = 0; ; frame++)
             plugin.Unload();
             return;
         }
-        if (words[0] == "wait" && words.Length > 1) waitUntil = clock.Elapsed + TimeSpan.FromSeconds(Number(words[1]));
+        if (words[0] == "restart")
+        {
+            server.Restart();
+            Say("the server restarted from its save");
+        }
+        else if (words[0] == "wait" && words.Length > 1) waitUntil = clock.Elapsed + TimeSpan.FromSeconds(Number(words[1]));
         else if (words[0] == "join" && words.Length > 1)
         {
             player = server.Join(words[1], words.Length > 2 && words[2] == "admin");

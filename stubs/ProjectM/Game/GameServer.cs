@@ -206,13 +206,29 @@ namespace ProjectM
     /// <summary>The dedicated server: its world, and the players' doings.</summary>
     public sealed class GameServer
     {
-        public World World { get; }
+        public World World { get; private set; }
         EntityManager Em => World.EntityManager;
         ulong _nextPlatformId = 76561198000000001;
 
         public GameServer()
         {
             World = new World("Server");
+            CreateSystems();
+            GameContent.Build(World);
+        }
+
+        /// <summary>The server restarts: its world is made anew from the save of the old one, which goes.</summary>
+        public void Restart()
+        {
+            var saved = World;
+            World = new World("Server", saved);
+            saved.Dispose();
+            CreateSystems();
+            World.GetExistingSystemManaged<PrefabCollectionSystem>().Load(saved.GetExistingSystemManaged<PrefabCollectionSystem>());
+        }
+
+        void CreateSystems()
+        {
             World.CreateSystemManaged<PrefabCollectionSystem>();
             World.CreateSystemManaged<ServerScriptMapper>();
             World.CreateSystemManaged<PatrolSystem>();
@@ -222,7 +238,6 @@ namespace ProjectM
             World.CreateSystemManaged<MapIconSpawnSystem>();
             World.CreateSystemManaged<MapIconTargetSystem>();
             World.CreateSystemManaged<LocalToWorldSystem>();
-            GameContent.Build(World);
         }
 
         PrefabCollectionSystem Prefabs => World.GetExistingSystemManaged<PrefabCollectionSystem>();

@@ -38,6 +38,17 @@ namespace ProjectM
             return e;
         }
 
+        /// <summary>The prefabs of a world loaded from a save are those of the saved world.</summary>
+        public void Load(PrefabCollectionSystem saved)
+        {
+            foreach (var (guid, e) in saved._PrefabGuidToEntityMap)
+            {
+                _PrefabGuidToEntityMap[guid] = e;
+                if (saved._PrefabLookupMap.TryGetName(guid, out var name)) _PrefabLookupMap.Add(guid, name);
+            }
+            GameDataInitialized = true;
+        }
+
         public bool TryFind(string name, out PrefabGUID guid, out Entity prefab)
         {
             foreach (var (g, e) in _PrefabGuidToEntityMap)

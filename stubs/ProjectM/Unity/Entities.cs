@@ -357,7 +357,7 @@ public class World : IDisposable
 {
     public static readonly List<World> s_AllWorlds = new();
 
-    readonly EntityStore _store = new();
+    readonly EntityStore _store;
     readonly List<ComponentSystemBase> _systems = new();
     readonly System.Diagnostics.Stopwatch _clock = System.Diagnostics.Stopwatch.StartNew();
 
@@ -366,9 +366,15 @@ public class World : IDisposable
     public EntityManager EntityManager => new(IsCreated ? _store : null);
     public TimeData Time { get; private set; }
 
-    public World(string name)
+    public World(string name) : this(name, new EntityStore()) { }
+
+    /// <summary>A world loaded from the save of another: it holds the same entities.</summary>
+    public World(string name, World saved) : this(name, saved._store) { }
+
+    World(string name, EntityStore store)
     {
         Name = name;
+        _store = store;
         s_AllWorlds.Add(this);
     }
 

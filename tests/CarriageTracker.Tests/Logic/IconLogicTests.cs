@@ -1,0 +1,70 @@
+using Xunit;
+
+namespace CarriageTracker.Tests.Logic;
+
+public class IconLogicTests
+{
+    [Theory]
+    [InlineData(1, IconKind.Current)] // current wins though also listed as earlier and preset
+    [InlineData(2, IconKind.Earlier)] // earlier wins over preset
+    [InlineData(3, IconKind.Preset)]
+    [InlineData(4, IconKind.Other)]
+    public void KindOf_CurrentThenEarlierThenPreset(int guid, IconKind kind)
+        => Assert.Equal(kind, IconLogic.KindOf(guid, 1, [1, 2], [1, 2, 3]));
+
+    [Theory]
+    [InlineData(IconKind.Current, false, false, false, true, false, IconAct.Drop, DropWhy.Gone)]
+    [InlineData(IconKind.Earlier, false, false, false, false, false, IconAct.Drop, DropWhy.Gone)]
+    [InlineData(IconKind.Current, true, false, false, true, false, IconAct.Ignore, DropWhy.None)]
+    [InlineData(IconKind.Current, false, false, true, true, false, IconAct.Ignore, DropWhy.None)]
+    [InlineData(IconKind.Preset, false, false, false, true, false, IconAct.Ignore, DropWhy.None)]
+    [InlineData(IconKind.Other, true, true, false, true, false, IconAct.Ignore, DropWhy.None)]
+    [InlineData(IconKind.Earlier, true, true, false, true, false, IconAct.Drop, DropWhy.Kind)]
+    [InlineData(IconKind.Preset, true, true, false, false, true, IconAct.Drop, DropWhy.Kind)]
+    [InlineData(IconKind.Current, true, true, false, false, true, IconAct.Drop, DropWhy.Unwanted)]
+    [InlineData(IconKind.Current, true, true, false, true, true, IconAct.Drop, DropWhy.Duplicate)]
+    [InlineData(IconKind.Current, true, true, false, true, false, IconAct.Keep, DropWhy.None)]
+    public void ForIcon_FirstMatchingCheckWins(IconKind kind, bool exists, bool caravan, bool onMarker,
+        bool wanted, bool covered, IconAct act, DropWhy why)
+        => Assert.Equal((act, why), IconLogic.ForIcon(new IconFacts(kind, exists, caravan, onMarker, wanted, covered)));
+
+    [Theory]
+    [InlineData(false, true, Spawner.Other, true, true, false, false, IconAct.Ignore, DropWhy.None)]
+    [InlineData(false, false, Spawner.Gone, true, true, false, false, IconAct.Ignore, DropWhy.None)]
+    [InlineData(false, true, Spawner.Gone, true, true, true, true, IconAct.Drop, DropWhy.Gone)]
+    [InlineData(true, false, Spawner.None, true, true, false, false, IconAct.Drop, DropWhy.Gone)]
+    [InlineData(true, false, Spawner.Other, true, true, false, false, IconAct.Drop, DropWhy.Unwanted)]
+    [InlineData(false, true, Spawner.Caravan, false, true, true, true, IconAct.Drop, DropWhy.Unwanted)]
+    [InlineData(false, true, Spawner.Caravan, true, false, true, true, IconAct.Drop, DropWhy.Kind)]
+    [InlineData(false, true, Spawner.Caravan, true, true, true, true, IconAct.Drop, DropWhy.Moved)]
+    [InlineData(false, true, Spawner.Caravan, true, true, false, true, IconAct.Drop, DropWhy.Duplicate)]
+    [InlineData(false, true, Spawner.Caravan, true, true, false, false, IconAct.Keep, DropWhy.None)]
+    public void ForMarker_OnlyOwnedMarkers_FirstMatchingCheckWins(bool madeHere, bool ours, Spawner spawner,
+        bool wanted, bool currentKind, bool moved, bool covered, IconAct act, DropWhy why)
+        => Assert.Equal((act, why),
+            IconLogic.ForMarker(new MarkerFacts(madeHere, ours, spawner, wanted, currentKind, moved, covered)));
+
+    [Fact]
+    public void Orphan_OnlyOwnTripsWithoutParent()
+    {
+        Assert.True(IconLogic.Orphan(IconKind.Current, false));
+        Assert.True(IconLogic.Orphan(IconKind.Earlier, false));
+        Assert.False(IconLogic.Orphan(IconKind.Preset, false));
+        Assert.False(IconLogic.Orphan(IconKind.Current, true));
+    }
+
+    [Theory]
+    [InlineData(false, 30f, null, false, true)]
+    [InlineData(false, 29.9f, null, false, false)]
+    [InlineData(false, 10f, null, true, false)]   // by hand changes nothing on a moving caravan
+    [InlineData(true, 99.9f, null, false, false)]
+    [InlineData(true, 150f, 2, false, false)]
+    [InlineData(true, 150f, 3, false, true)]
+    [InlineData(true, 100f, null, false, true)]
+    [InlineData(true, 0f, 3, true, true)]
+    [InlineData(true, 0f, 2, true, false)]
+    [InlineData(true, 0f, null, true, true)]
+    public void MovedFar_MovingAtThirty_FrozenAtHundredAfterWait(bool frozen, float dist, int? minutes, bool byHand, bool moved)
+        => Assert.Equal(moved, IconLogic.MovedFar(frozen, dist,
+            minutes is int m ? TimeSpan.FromMinutes(m) : null, byHand));
+}
