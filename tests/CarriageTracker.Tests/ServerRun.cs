@@ -17,7 +17,8 @@ sealed class ServerRun : IDisposable
     public string Folder { get; }
     public string Config => Path.Combine(Folder, "BepInEx", "config");
 
-    public ServerRun(string settings = "", Action<string> prepare = null)
+    /// <summary>Starts the server; unless told not to, waits for the plug-in's first check of the map.</summary>
+    public ServerRun(string settings = "", Action<string> prepare = null, bool waitForFirstCheck = true)
     {
         Folder = Path.Combine(Path.GetTempPath(), "carriagetracker-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Config);
@@ -34,6 +35,7 @@ sealed class ServerRun : IDisposable
         _process.ErrorDataReceived += (_, e) => Add(e.Data);
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
+        if (waitForFirstCheck) WaitFor("CarriageTracker: game check passed");
     }
 
     void Add(string line)

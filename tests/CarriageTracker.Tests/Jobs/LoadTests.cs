@@ -8,7 +8,7 @@ public class LoadTests
     [Fact]
     public void LoadsWritesEverySettingRepairsAndLooksAtTheMapThenUnloads()
     {
-        using var server = new ServerRun();
+        using var server = new ServerRun(waitForFirstCheck: false);
         server.WaitFor(@"CarriageTracker 1\.0\.25 loaded, source Both, auto-start every 20 min");
         server.WaitFor(@"on the map at start: MilitiaIron moving");
         server.WaitFor(@"route ChurchLegion patrol \d+:\d+ had start settings left .*, restored");
@@ -28,7 +28,7 @@ public class LoadTests
             var old = Path.Combine(folder, "BepInEx", "plugins", "CaravanTracker");
             Directory.CreateDirectory(old);
             File.WriteAllText(Path.Combine(old, "CaravanTracker.dll"), "");
-        });
+        }, waitForFirstCheck: false);
         server.WaitFor(@"CaravanTracker\.dll is the same mod under its old name");
         server.Send("join Ann admin");
         server.Ask(".cv routes", @"Command not found");
@@ -39,7 +39,8 @@ public class LoadTests
     public void TheOldSettingsFileIsMovedAndItsValuesUsed()
     {
         using var server = new ServerRun(prepare: folder =>
-            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "Lorlania.CaravanTracker.cfg"), "[AutoStart]\nIntervalMinutes = 7\n"));
+            File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "Lorlania.CaravanTracker.cfg"), "[AutoStart]\nIntervalMinutes = 7\n"),
+            waitForFirstCheck: false);
         server.WaitFor(@"settings moved from Lorlania\.CaravanTracker\.cfg to CarriageTracker\.cfg");
         server.WaitFor(@"loaded, source Both, auto-start every 7 min");
         Assert.False(File.Exists(Path.Combine(server.Config, "Lorlania.CaravanTracker.cfg")));

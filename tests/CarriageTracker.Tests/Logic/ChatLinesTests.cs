@@ -8,7 +8,7 @@ public class ChatLinesTests
     public void Pack_OpensNewLineAtLimit_PrefixOnlyOnFirst()
     {
         Assert.Equal(["P:aaaa", "bbbb,cccc"], ChatLines.Pack(["aaaa", "bbbb", "cccc"], ",", "P:", 10));
-        // "P:aaaa,bbbb" is exactly 11 bytes: at the limit still fits.
+        // Exactly at the limit still fits.
         Assert.Equal(["P:aaaa,bbbb"], ChatLines.Pack(["aaaa", "bbbb"], ",", "P:", 11));
     }
 

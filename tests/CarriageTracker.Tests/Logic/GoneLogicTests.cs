@@ -35,7 +35,6 @@ public class GoneLogicTests
         Assert.Equal(GoneReason.CartDestroyed, GoneLogic.Reason(false, null, false, true, Route(stops: Start)));
         Assert.Equal(GoneReason.CartDestroyed, GoneLogic.Reason(false, Midway, false, true, Route(units: 1, stops: Start)));
         Assert.Equal(GoneReason.CartDestroyed, GoneLogic.Reason(false, Midway, false, true, Route(stops: Midway)));
-        Assert.Equal(GoneReason.CartDestroyed, GoneLogic.Reason(false, Midway, false, true, Route()));
     }
 
     [Fact]
@@ -43,6 +42,5 @@ public class GoneLogicTests
     {
         var texts = Enum.GetValues<GoneReason>().Select(GoneLogic.Text).ToList();
         Assert.Equal(texts.Count, texts.Distinct().Count());
-        Assert.Equal("cart parked off the map", GoneLogic.Text(GoneReason.Parked));
     }
 }

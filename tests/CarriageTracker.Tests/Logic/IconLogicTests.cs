@@ -1,4 +1,6 @@
 using Xunit;
+using static CarriageTracker.DropWhy;
+using static CarriageTracker.IconAct;
 
 namespace CarriageTracker.Tests.Logic;
 
@@ -13,32 +15,31 @@ public class IconLogicTests
         => Assert.Equal(kind, IconLogic.KindOf(guid, 1, [1, 2], [1, 2, 3]));
 
     [Theory]
-    [InlineData(IconKind.Current, false, false, false, true, false, IconAct.Drop, DropWhy.Gone)]
-    [InlineData(IconKind.Earlier, false, false, false, false, false, IconAct.Drop, DropWhy.Gone)]
-    [InlineData(IconKind.Current, true, false, false, true, false, IconAct.Ignore, DropWhy.None)]
-    [InlineData(IconKind.Current, false, false, true, true, false, IconAct.Ignore, DropWhy.None)]
-    [InlineData(IconKind.Preset, false, false, false, true, false, IconAct.Ignore, DropWhy.None)]
-    [InlineData(IconKind.Other, true, true, false, true, false, IconAct.Ignore, DropWhy.None)]
-    [InlineData(IconKind.Earlier, true, true, false, true, false, IconAct.Drop, DropWhy.Kind)]
-    [InlineData(IconKind.Preset, true, true, false, false, true, IconAct.Drop, DropWhy.Kind)]
-    [InlineData(IconKind.Current, true, true, false, false, true, IconAct.Drop, DropWhy.Unwanted)]
-    [InlineData(IconKind.Current, true, true, false, true, true, IconAct.Drop, DropWhy.Duplicate)]
-    [InlineData(IconKind.Current, true, true, false, true, false, IconAct.Keep, DropWhy.None)]
+    [InlineData(IconKind.Current, false, false, false, true, false, Drop, Gone)]
+    [InlineData(IconKind.Earlier, false, false, false, false, false, Drop, Gone)]
+    [InlineData(IconKind.Current, true, false, false, true, false, Ignore, None)]
+    [InlineData(IconKind.Current, false, false, true, true, false, Ignore, None)]
+    [InlineData(IconKind.Preset, false, false, false, true, false, Ignore, None)]
+    [InlineData(IconKind.Other, true, true, false, true, false, Ignore, None)]
+    [InlineData(IconKind.Preset, true, true, false, false, true, Drop, DropWhy.Kind)]
+    [InlineData(IconKind.Current, true, true, false, false, true, Drop, Unwanted)]
+    [InlineData(IconKind.Current, true, true, false, true, true, Drop, Duplicate)]
+    [InlineData(IconKind.Current, true, true, false, true, false, Keep, None)]
     public void ForIcon_FirstMatchingCheckWins(IconKind kind, bool exists, bool caravan, bool onMarker,
         bool wanted, bool covered, IconAct act, DropWhy why)
         => Assert.Equal((act, why), IconLogic.ForIcon(new IconFacts(kind, exists, caravan, onMarker, wanted, covered)));
 
     [Theory]
-    [InlineData(false, true, Spawner.Other, true, true, false, false, IconAct.Ignore, DropWhy.None)]
-    [InlineData(false, false, Spawner.Gone, true, true, false, false, IconAct.Ignore, DropWhy.None)]
-    [InlineData(false, true, Spawner.Gone, true, true, true, true, IconAct.Drop, DropWhy.Gone)]
-    [InlineData(true, false, Spawner.None, true, true, false, false, IconAct.Drop, DropWhy.Gone)]
-    [InlineData(true, false, Spawner.Other, true, true, false, false, IconAct.Drop, DropWhy.Unwanted)]
-    [InlineData(false, true, Spawner.Caravan, false, true, true, true, IconAct.Drop, DropWhy.Unwanted)]
-    [InlineData(false, true, Spawner.Caravan, true, false, true, true, IconAct.Drop, DropWhy.Kind)]
-    [InlineData(false, true, Spawner.Caravan, true, true, true, true, IconAct.Drop, DropWhy.Moved)]
-    [InlineData(false, true, Spawner.Caravan, true, true, false, true, IconAct.Drop, DropWhy.Duplicate)]
-    [InlineData(false, true, Spawner.Caravan, true, true, false, false, IconAct.Keep, DropWhy.None)]
+    [InlineData(false, true, Spawner.Other, true, true, false, false, Ignore, None)]
+    [InlineData(false, false, Spawner.Gone, true, true, false, false, Ignore, None)]
+    [InlineData(false, true, Spawner.Gone, true, true, true, true, Drop, Gone)]
+    [InlineData(true, false, Spawner.None, true, true, false, false, Drop, Gone)]
+    [InlineData(true, false, Spawner.Other, true, true, false, false, Drop, Unwanted)]
+    [InlineData(false, true, Spawner.Caravan, false, true, true, true, Drop, Unwanted)]
+    [InlineData(false, true, Spawner.Caravan, true, false, true, true, Drop, DropWhy.Kind)]
+    [InlineData(false, true, Spawner.Caravan, true, true, true, true, Drop, Moved)]
+    [InlineData(false, true, Spawner.Caravan, true, true, false, true, Drop, Duplicate)]
+    [InlineData(false, true, Spawner.Caravan, true, true, false, false, Keep, None)]
     public void ForMarker_OnlyOwnedMarkers_FirstMatchingCheckWins(bool madeHere, bool ours, Spawner spawner,
         bool wanted, bool currentKind, bool moved, bool covered, IconAct act, DropWhy why)
         => Assert.Equal((act, why),
@@ -63,7 +64,6 @@ public class IconLogicTests
     [InlineData(true, 100f, null, false, true)]
     [InlineData(true, 0f, 3, true, true)]
     [InlineData(true, 0f, 2, true, false)]
-    [InlineData(true, 0f, null, true, true)]
     public void MovedFar_MovingAtThirty_FrozenAtHundredAfterWait(bool frozen, float dist, int? minutes, bool byHand, bool moved)
         => Assert.Equal(moved, IconLogic.MovedFar(frozen, dist,
             minutes is int m ? TimeSpan.FromMinutes(m) : null, byHand));

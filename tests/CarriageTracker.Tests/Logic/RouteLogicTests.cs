@@ -43,34 +43,33 @@ public class RouteLogicTests
         Assert.Equal("3 at start, 1 at end, 1 midway", RouteLogic.Groups(free));
     }
 
+    // Routes named "ten" and "nine" started at those hours; any other was never started.
+    static int Choose(bool reset, bool rotate, params RouteSnap[] free) => RouteLogic.Choose(free, reset, rotate,
+        id => id switch { "ten" => Ten, "nine" => Nine, _ => Never }, new FirstRandom());
+
     [Fact]
     public void Choose_StartAndEndBeforeMidway_RotatePicksOldest()
     {
-        var mid = Snap("mid", new Progress(2, 0, 5));
-        var end = Snap("end", new Progress(4, 0, 5), "WaitForDespawn");
-        var last = new Dictionary<string, DateTime> { ["mid"] = Never, ["end"] = Ten, ["a"] = Nine, ["b"] = Never };
-
-        Assert.Equal(-1, RouteLogic.Choose([], false, true, id => last[id], new Random(0)));
-        Assert.Equal(1, RouteLogic.Choose([mid, end], false, true, id => last[id], new Random(0)));
-        Assert.Equal(2, RouteLogic.Choose([end, Snap("a", null), Snap("b", null)], false, true, id => last[id], new Random(0)));
+        var end = Snap("ten", new Progress(4, 0, 5), "WaitForDespawn");
+        Assert.Equal(-1, Choose(false, true));
+        Assert.Equal(1, Choose(false, true, Snap("x", new Progress(2, 0, 5)), end));
+        Assert.Equal(2, Choose(false, true, end, Snap("nine", null), Snap("x", null)));
     }
 
     [Fact]
     public void Choose_RandomSkipsTheRouteStartedLast_UnlessNoneWasStarted()
     {
-        var last = new Dictionary<string, DateTime> { ["a"] = Ten, ["b"] = Nine, ["c"] = Never, ["d"] = Never };
-        Assert.Equal(1, RouteLogic.Choose([Snap("a", null), Snap("b", null)], false, false, id => last[id], new FirstRandom()));
-        Assert.Equal(0, RouteLogic.Choose([Snap("c", null), Snap("d", null)], false, false, id => last[id], new FirstRandom()));
-        Assert.Equal(0, RouteLogic.Choose([Snap("a", null)], false, false, id => last[id], new FirstRandom()));
+        Assert.Equal(1, Choose(false, false, Snap("ten", null), Snap("nine", null)));
+        Assert.Equal(0, Choose(false, false, Snap("x", null), Snap("y", null)));
+        Assert.Equal(0, Choose(false, false, Snap("ten", null)));
     }
 
     [Fact]
     public void Choose_Midway_LeastFinishedFirst_OrLikeOthersWhenReset()
     {
-        RouteSnap[] mid = [Snap("a", new Progress(3, 0, 5)), Snap("b", new Progress(1, 0, 5)), Snap("c", new Progress(1, 0, 5))];
-        var last = new Dictionary<string, DateTime> { ["a"] = Nine, ["b"] = Ten, ["c"] = Ten };
-        Assert.Equal(1, RouteLogic.Choose(mid, false, true, id => last[id], new Random(0)));
-        Assert.Equal(0, RouteLogic.Choose(mid, true, true, id => last[id], new Random(0)));
+        RouteSnap[] mid = [Snap("nine", new Progress(3, 0, 5)), Snap("ten", new Progress(1, 0, 5)), Snap("x", new Progress(1, 0, 5))];
+        Assert.Equal(1, Choose(false, true, mid));
+        Assert.Equal(2, Choose(true, true, mid));
     }
 
     [Fact]

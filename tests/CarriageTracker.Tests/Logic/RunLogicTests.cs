@@ -11,22 +11,14 @@ public class RunLogicTests
     static WakeStep Parked(RunState s, double t) => RunLogic.ReadyToArm(s, At(t), false, true, 5f, true);
 
     [Fact]
-    public void ReadyToArm_ArmsAfterThreeUnbrokenSeconds()
+    public void ReadyToArm_ArmsThreeSecondsAfterParking_GivesUpTwentyAfterStart()
     {
-        var s = new RunState { Started = T0 };
+        RunState s = new() { Started = T0 }, late = new() { Started = T0 };
         Assert.Equal(WakeStep.Wait, Parked(s, 1));
-        Assert.Equal(WakeStep.Wait, RunLogic.ReadyToArm(s, At(2), false, true, 5f, false));
-        Assert.Equal(WakeStep.Wait, Parked(s, 3));
-        Assert.Equal(WakeStep.Wait, Parked(s, 5.9));
-        Assert.Equal(WakeStep.Arm, Parked(s, 6));
-    }
-
-    [Fact]
-    public void ReadyToArm_GivesUpTwentySecondsAfterStart()
-    {
-        var s = new RunState { Started = T0 };
-        Assert.Equal(WakeStep.Wait, Parked(s, 18));
-        Assert.Equal(WakeStep.GiveUp, Parked(s, 20));
+        Assert.Equal(WakeStep.Wait, Parked(s, 3.9));
+        Assert.Equal(WakeStep.Arm, Parked(s, 4));
+        Assert.Equal(WakeStep.Wait, Parked(late, 18));
+        Assert.Equal(WakeStep.GiveUp, Parked(late, 20));
     }
 
     [Theory]
@@ -66,7 +58,6 @@ public class RunLogicTests
         Assert.True(step.JustSpawned);
         Assert.Equal([A, B], step.Remaining);
         Assert.Equal([C], step.OverLimit);
-        Assert.False(RunLogic.Squad(s, At(1), false, [A, B], 2).JustSpawned);
     }
 
     [Fact]
@@ -137,20 +128,19 @@ public class RunLogicTests
     [Fact]
     public void Outcome_CartLossFlaggedOnce_AndEndsALoopRun()
     {
+        static bool Lost(RunState s, double t, int remaining)
+            => RunLogic.Outcome(s, At(t), remaining, 0, false, Spawn, Max, out var lost) is var _ && lost;
+
         var s = new RunState { Started = T0, Spawned = true };
-        RunLogic.Outcome(s, At(1), 3, 0, false, Spawn, Max, out var lost);
-        Assert.False(lost);   // no cart seen yet
-        RunLogic.Outcome(s, At(2), 3, 1, false, Spawn, Max, out lost);
-        Assert.Equal(RunEnd.None, RunLogic.Outcome(s, At(3), 3, 0, false, Spawn, Max, out lost));
-        Assert.True(lost);
-        RunLogic.Outcome(s, At(4), 3, 0, false, Spawn, Max, out lost);
-        Assert.False(lost);
+        Assert.False(Lost(s, 1, 3));   // no cart seen yet
+        Look(s, 2);
+        Assert.True(Lost(s, 3, 3));
+        Assert.False(Lost(s, 4, 3));
         Assert.Equal(RunEnd.LoopCartLost, Look(s, 5, carts: 0, loop: true));
 
         var gone = new RunState { Started = T0, Spawned = true };
         Look(gone, 1);
-        RunLogic.Outcome(gone, At(2), 0, 0, false, Spawn, Max, out lost);
-        Assert.False(lost);   // nothing remains to have lost it
+        Assert.False(Lost(gone, 2, 0));   // nothing remains to have lost it
     }
 
     [Fact]

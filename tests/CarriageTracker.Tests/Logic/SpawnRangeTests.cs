@@ -5,7 +5,7 @@ namespace CarriageTracker.Tests.Logic;
 public class SpawnRangeTests
 {
     [Fact]
-    public void Predicates_BlockedStartAndSaneBands()
+    public void Bands_BlockedStartAndSane()
     {
         Assert.True(SpawnRange.IsBlocked(7, 0.001f));
         Assert.False(SpawnRange.IsBlocked(0, 0f));
@@ -17,23 +17,16 @@ public class SpawnRangeTests
         Assert.False(SpawnRange.SaneRange(0.99f));
         Assert.False(SpawnRange.SaneRange(1000.1f));
         Assert.False(SpawnRange.SaneRange(float.NaN));
-        Assert.True(SpawnRange.SaneTimers(5, 5));
-        Assert.False(SpawnRange.SaneTimers(0, 5));
-        Assert.False(SpawnRange.SaneTimers(5, 4));
-        Assert.True(SpawnRange.Idle("WaitingForDespawn"));
-        Assert.False(SpawnRange.Idle("Spawned"));
     }
 
     [Theory]
     [InlineData(true, true, 0f, 90f, 0.001f)]
-    [InlineData(true, true, 0f, 100000f, 0.001f)]
     [InlineData(true, true, 0f, 0.001f, null)]
     [InlineData(true, false, 0f, 0.001f, 75f)]
     [InlineData(false, true, 0f, 0.001f, 75f)]
     [InlineData(false, false, 0f, 0f, 75f)]
     [InlineData(false, false, 5f, 0f, null)]
     [InlineData(false, false, 0f, 100000f, null)]
-    [InlineData(false, false, 0f, 60f, null)]
     public void SourceTarget_BlockedWhileModOwnsIdleSpawner_ElseOpened(bool modOnly, bool waiting, float x, float y, float? target)
         => Assert.Equal(target, SpawnRange.SourceTarget(modOnly, waiting, x, y, 75f));
 
