@@ -79,10 +79,10 @@ sealed class ServerRun : IDisposable
         return WaitFor(pattern, seconds);
     }
 
-    /// <summary>Where the output stands now, to look back at what came after.</summary>
+    /// <summary>Where the reading stands: just after the line the last wait matched.</summary>
     public int Mark()
     {
-        lock (_lines) return _lines.Count;
+        lock (_lines) return _next;
     }
 
     public List<string> Since(int mark)

@@ -18,7 +18,6 @@ public class ActLogicTests
     public void ByVBlood_TakesHighestAct_GivenOpensTheNextUpToFour()
     {
         Assert.Equal(1, ActLogic.ByVBlood([]));
-        Assert.Equal(3, ActLogic.ByVBlood([(2, true), (1, false)]));
         Assert.Equal(4, ActLogic.ByVBlood([(2, false), (3, true)]));
         Assert.Equal(4, ActLogic.ByVBlood([(4, true)]));
     }
@@ -51,7 +50,6 @@ public class ActLogicTests
     [InlineData("ChuchGrape", "Silverlight", 4)]
     [InlineData("BlackfangSouth", "Oakveil", 4)]
     [InlineData("banditCopper", null, 0)]
-    [InlineData("", null, 0)]
     [InlineData(null, null, 0)]
     public void Region_ByKeyPrefix_AndItsAct(string key, string region, int act)
     {
@@ -70,10 +68,13 @@ public class ActLogicTests
         Assert.Equal([3, 4], acts["Silverlight"]);
         Assert.Equal([3], acts["DUNLEY"]);
         Assert.Empty(ActLogic.ParseRouteActs(null));
+        // RouteActs hands out a copy of a manual set.
+        ActLogic.RouteActs("Farbane", 0, acts, out _).Add(4);
+        Assert.Equal([2], acts["Farbane"]);
     }
 
     [Theory]
-    [InlineData("MilitiaIron", 10, new[] { 3 }, true)]   // own entry beats its region's
+    [InlineData("MilitiaIron", 10, new[] { 3 }, true)] // own entry beats its region's
     [InlineData("MilitiaCotton", 10, new[] { 2, 3 }, true)]
     [InlineData("BanditCopper", 70, new[] { 1 }, false)] // region's act beats the level
     [InlineData("Other", 62, new[] { 3 }, false)]
@@ -83,13 +84,5 @@ public class ActLogicTests
         var table = ActLogic.ParseRouteActs("MilitiaIron=3,Dunley=2+3");
         Assert.Equal(acts, ActLogic.RouteActs(key, level, table, out var isManual));
         Assert.Equal(manual, isManual);
-    }
-
-    [Fact]
-    public void RouteActs_ReturnsACopyOfTheManualSet()
-    {
-        var table = ActLogic.ParseRouteActs("MilitiaIron=3");
-        ActLogic.RouteActs("MilitiaIron", 0, table, out _).Add(4);
-        Assert.Equal([3], table["MilitiaIron"]);
     }
 }

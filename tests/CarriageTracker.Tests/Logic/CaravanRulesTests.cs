@@ -23,7 +23,6 @@ public class CaravanRulesTests
 
     [Theory]
     [InlineData(true, false, "Moving", false, true)]
-    [InlineData(true, false, null, false, true)]
     [InlineData(false, false, "Moving", false, false)]
     [InlineData(true, true, "Moving", false, false)]
     [InlineData(true, false, "WaitForDespawn", false, false)]

@@ -4,26 +4,13 @@ namespace CarriageTracker.Tests.Logic;
 
 public class ChatLinesTests
 {
-    [Fact]
-    public void Pack_OpensNewLineAtLimit_PrefixOnlyOnFirst()
-    {
-        Assert.Equal(["P:aaaa", "bbbb,cccc"], ChatLines.Pack(["aaaa", "bbbb", "cccc"], ",", "P:", 10));
-        // Exactly at the limit still fits.
-        Assert.Equal(["P:aaaa,bbbb"], ChatLines.Pack(["aaaa", "bbbb"], ",", "P:", 11));
-    }
-
-    [Fact]
-    public void Pack_OversizeItemGetsItsOwnLineUncut()
-        => Assert.Equal(["a", "xxxxxxxxxx", "b"], ChatLines.Pack(["a", "xxxxxxxxxx", "b"], ",", "", 5));
-
-    [Fact]
-    public void Pack_CountsBytesNotChars()
-        => Assert.Equal(["жж", "жж"], ChatLines.Pack(["жж", "жж"], ",", "", 8));
-
-    [Fact]
-    public void Pack_NoItems_GivesPrefixLineOrNothing()
-    {
-        Assert.Empty(ChatLines.Pack([], ","));
-        Assert.Equal(["P"], ChatLines.Pack([], ",", "P"));
-    }
+    [Theory]
+    [InlineData(new[] { "aaaa", "bbbb", "cccc" }, "P:", 10, new[] { "P:aaaa", "bbbb,cccc" })]
+    [InlineData(new[] { "aaaa", "bbbb" }, "P:", 11, new[] { "P:aaaa,bbbb" })] // exactly at the limit
+    [InlineData(new[] { "a", "xxxxxxxxxx", "b" }, "", 5, new[] { "a", "xxxxxxxxxx", "b" })]
+    [InlineData(new[] { "жж", "жж" }, "", 8, new[] { "жж", "жж" })] // bytes, not chars
+    [InlineData(new string[0], "", 450, new string[0])]
+    [InlineData(new string[0], "P", 450, new[] { "P" })]
+    public void Pack_NewLineWhenTheNextItemWouldPassTheLimit(string[] items, string prefix, int max, string[] lines)
+        => Assert.Equal(lines, ChatLines.Pack(items, ",", prefix, max));
 }

@@ -14,10 +14,10 @@ public class ChatTextTests
     }
 
     [Theory]
-    [InlineData("абв", 5, "аб")]                  // two bytes a letter, whole letters kept
-    [InlineData("😀😀", 5, "😀")]                 // a surrogate pair is not split
-    [InlineData("ab<color=red>x", 8, "ab")]       // a half tag is dropped
-    [InlineData("<b>x</b>yz", 9, "<b>x</b>y")]    // a closed tag stays
+    [InlineData("абв", 5, "аб")] // two bytes a letter, whole letters kept
+    [InlineData("😀😀", 5, "😀")] // a surrogate pair is not split
+    [InlineData("ab<color=red>x", 8, "ab")] // a half tag is dropped
+    [InlineData("<b>x</b>yz", 9, "<b>x</b>y")] // a closed tag stays
     public void Fit_CutsToByteLimit(string text, int max, string fitted)
     {
         Assert.Equal(fitted, ChatText.Fit(text, out var cut, max));

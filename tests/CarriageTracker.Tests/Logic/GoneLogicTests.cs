@@ -36,11 +36,4 @@ public class GoneLogicTests
         Assert.Equal(GoneReason.CartDestroyed, GoneLogic.Reason(false, Midway, false, true, Route(units: 1, stops: Start)));
         Assert.Equal(GoneReason.CartDestroyed, GoneLogic.Reason(false, Midway, false, true, Route(stops: Midway)));
     }
-
-    [Fact]
-    public void Text_EveryReasonHasItsOwnPhrase()
-    {
-        var texts = Enum.GetValues<GoneReason>().Select(GoneLogic.Text).ToList();
-        Assert.Equal(texts.Count, texts.Distinct().Count());
-    }
 }

@@ -1,30 +1,31 @@
 using Xunit;
 using static CarriageTracker.DropWhy;
 using static CarriageTracker.IconAct;
+using static CarriageTracker.IconKind;
 
 namespace CarriageTracker.Tests.Logic;
 
 public class IconLogicTests
 {
     [Theory]
-    [InlineData(1, IconKind.Current)] // current wins though also listed as earlier and preset
-    [InlineData(2, IconKind.Earlier)] // earlier wins over preset
-    [InlineData(3, IconKind.Preset)]
-    [InlineData(4, IconKind.Other)]
+    [InlineData(1, Current)] // current wins though also listed as earlier and preset
+    [InlineData(2, Earlier)] // earlier wins over preset
+    [InlineData(3, Preset)]
+    [InlineData(4, Other)]
     public void KindOf_CurrentThenEarlierThenPreset(int guid, IconKind kind)
         => Assert.Equal(kind, IconLogic.KindOf(guid, 1, [1, 2], [1, 2, 3]));
 
     [Theory]
-    [InlineData(IconKind.Current, false, false, false, true, false, Drop, Gone)]
-    [InlineData(IconKind.Earlier, false, false, false, false, false, Drop, Gone)]
-    [InlineData(IconKind.Current, true, false, false, true, false, Ignore, None)]
-    [InlineData(IconKind.Current, false, false, true, true, false, Ignore, None)]
-    [InlineData(IconKind.Preset, false, false, false, true, false, Ignore, None)]
-    [InlineData(IconKind.Other, true, true, false, true, false, Ignore, None)]
-    [InlineData(IconKind.Preset, true, true, false, false, true, Drop, DropWhy.Kind)]
-    [InlineData(IconKind.Current, true, true, false, false, true, Drop, Unwanted)]
-    [InlineData(IconKind.Current, true, true, false, true, true, Drop, Duplicate)]
-    [InlineData(IconKind.Current, true, true, false, true, false, Keep, None)]
+    [InlineData(Current, false, false, false, true, false, Drop, Gone)]
+    [InlineData(Earlier, false, false, false, false, false, Drop, Gone)]
+    [InlineData(Current, true, false, false, true, false, Ignore, None)]
+    [InlineData(Current, false, false, true, true, false, Ignore, None)]
+    [InlineData(Preset, false, false, false, true, false, Ignore, None)]
+    [InlineData(Other, true, true, false, true, false, Ignore, None)]
+    [InlineData(Preset, true, true, false, false, true, Drop, DropWhy.Kind)]
+    [InlineData(Current, true, true, false, false, true, Drop, Unwanted)]
+    [InlineData(Current, true, true, false, true, true, Drop, Duplicate)]
+    [InlineData(Current, true, true, false, true, false, Keep, None)]
     public void ForIcon_FirstMatchingCheckWins(IconKind kind, bool exists, bool caravan, bool onMarker,
         bool wanted, bool covered, IconAct act, DropWhy why)
         => Assert.Equal((act, why), IconLogic.ForIcon(new IconFacts(kind, exists, caravan, onMarker, wanted, covered)));
@@ -48,16 +49,16 @@ public class IconLogicTests
     [Fact]
     public void Orphan_OnlyOwnTripsWithoutParent()
     {
-        Assert.True(IconLogic.Orphan(IconKind.Current, false));
-        Assert.True(IconLogic.Orphan(IconKind.Earlier, false));
-        Assert.False(IconLogic.Orphan(IconKind.Preset, false));
-        Assert.False(IconLogic.Orphan(IconKind.Current, true));
+        Assert.True(IconLogic.Orphan(Current, false));
+        Assert.True(IconLogic.Orphan(Earlier, false));
+        Assert.False(IconLogic.Orphan(Preset, false));
+        Assert.False(IconLogic.Orphan(Current, true));
     }
 
     [Theory]
     [InlineData(false, 30f, null, false, true)]
     [InlineData(false, 29.9f, null, false, false)]
-    [InlineData(false, 10f, null, true, false)]   // by hand changes nothing on a moving caravan
+    [InlineData(false, 10f, null, true, false)] // by hand changes nothing on a moving caravan
     [InlineData(true, 99.9f, null, false, false)]
     [InlineData(true, 150f, 2, false, false)]
     [InlineData(true, 150f, 3, false, true)]

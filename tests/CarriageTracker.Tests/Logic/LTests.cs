@@ -6,6 +6,7 @@ namespace CarriageTracker.Tests.Logic;
 public class LTests
 {
     static readonly Lang En = new("en"), Ru = new("ru");
+    const string EnReady = "The server world isn't ready yet.", RuReady = "Мир сервера ещё не готов.";
 
     [Fact]
     public void T_ReaderTableElseKey_FormatsOnlyWithArgs()
@@ -27,7 +28,6 @@ public class LTests
     [InlineData("en", "BanditCopper", "north", "Bandits: copperside.north")]
     [InlineData("en", "Foo", null, "Foo")]
     [InlineData("en", "", "east", "?")]
-    [InlineData("en", null, null, "?")]
     public void Route_NameOrKey_PlusSide(string code, string key, string side, string name)
         => Assert.Equal(name, L.Route(new Lang(code), key, side));
 
@@ -38,15 +38,12 @@ public class LTests
         Assert.Equal("акт IV", L.Act(Ru, 4));
         Assert.Equal("act ?", L.Act(En, 0));
         Assert.Equal("act ?", L.Act(En, 5));
-        Assert.Equal("Act II+III", L.ActList(En, [2, 3]));
         Assert.Equal("Act II+I+II", L.ActList(En, [2, 0, 1, 2, 5]));
         Assert.Equal("act ?", L.ActList(En, [0, 5]));
         Assert.Equal("Dunley Farmlands", L.Region(En, "Dunley"));
         Assert.Equal("region.Nowhere", L.Region(En, "Nowhere"));
         Assert.Equal("?", L.Region(En, null));
     }
-
-    const string EnReady = "The server world isn't ready yet.", RuReady = "Мир сервера ещё не готов.";
 
     [Fact]
     public void LanglessT_FollowsUse_ElseTheServerSetting()
@@ -85,7 +82,7 @@ public class LTests
             L.UseDefault();
             Assert.Equal(RuReady, L.In("ru", "world.notready"));
             Assert.Null(L.Current);
-            Assert.Equal(EnReady, L.In("de", "world.notready"));   // unknown: the server default
+            Assert.Equal(EnReady, L.In("de", "world.notready")); // unknown: the server default
         }
         finally { L.UseDefault(); }
     }

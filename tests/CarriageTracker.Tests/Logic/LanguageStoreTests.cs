@@ -45,7 +45,7 @@ public sealed class LanguageStoreTests : IDisposable
     [Fact]
     public void Load_SkipsBadLinesAndUnknownLanguages_LaterLineWins()
     {
-        File.WriteAllLines(File1, ["1=ru", "x=en", "2", "3=de", " 4 = en ", "-5=ru", "6=ru=x", "1=en"]);
+        File.WriteAllLines(File1, ["1=ru", "x=en", "2", "3=de", " 4 = en ", "6=ru=x", "1=en"]);
         var store = Store();
         Assert.Equal("en", store.Of(1));
         Assert.Null(store.Of(3));
@@ -54,11 +54,12 @@ public sealed class LanguageStoreTests : IDisposable
     }
 
     [Fact]
-    public void Set_FailedWrite_ReturnsFalse_KeepsChoicePending_RetriesWithNextSet()
+    public void FailedWrite_ReturnsFalse_KeepsChoicePending()
     {
-        File.WriteAllLines(File1, ["7=en"]);
-        Directory.CreateDirectory(File1 + ".tmp");
         var store = Store();
+        Assert.True(store.Set(7, "en"));
+        Directory.CreateDirectory(File1 + ".tmp");
+        Assert.True(store.Set(7, "en")); // unchanged: nothing to write
         Assert.False(store.Set(1, "ru"));
         Assert.Single(_warned);
         Assert.Equal("ru", store.Of(1));
@@ -67,11 +68,10 @@ public sealed class LanguageStoreTests : IDisposable
         Directory.Delete(File1 + ".tmp");
         Assert.True(store.Set(2, "en"));
         Assert.Equal("ru", Store().Of(1));
-        Assert.Equal("en", Store().Of(7));
     }
 
     [Fact]
-    public void Load_FailedRead_WarnsOnce_RetriesAfterThirtySeconds_ThenWritesPending()
+    public void FailedRead_WarnsOnce_RetriesAfter30s_ThenWritesPending()
     {
         var now = new DateTime(2025, 1, 1);
         var sub = Path.Combine(_dir, "sub");

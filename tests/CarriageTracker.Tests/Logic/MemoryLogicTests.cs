@@ -4,16 +4,18 @@ namespace CarriageTracker.Tests.Logic;
 
 public class MemoryLogicTests
 {
-    [Theory]
-    [InlineData(new long[] { 0, 400, 350 }, 350)]
-    [InlineData(new long[] { 0, -1, 0 }, 0)]
-    public void Quiet_LowestPositiveReading(long[] mb, long quiet) => Assert.Equal(quiet, MemoryLogic.Quiet(mb));
+    [Fact]
+    public void Quiet_LowestPositiveReading()
+    {
+        Assert.Equal(350, MemoryLogic.Quiet([0, 400, 350]));
+        Assert.Equal(0, MemoryLogic.Quiet([0, -1, 0]));
+    }
 
     [Theory]
-    [InlineData(new long[] { 200, 0, 230, 255 }, true)]  // against the oldest real sample
+    [InlineData(new long[] { 200, 0, 230, 255 }, true)] // against the oldest real sample
     [InlineData(new long[] { 200, 0, 230, 249 }, false)]
     [InlineData(new long[] { 0, 100, 150 }, true)]
-    [InlineData(new long[] { 400, 200, 420 }, false)]   // a step alone never trips the heap
+    [InlineData(new long[] { 400, 200, 420 }, false)] // a step alone never trips the heap
     [InlineData(new long[] { 100, 0 }, false)]
     [InlineData(new long[] { 0, 500 }, false)]
     [InlineData(new long[] { 500 }, false)]
@@ -22,7 +24,7 @@ public class MemoryLogicTests
     [Theory]
     [InlineData(new long[] { 900, 400, 500 }, true)]
     [InlineData(new long[] { 900, 400, 499 }, false)]
-    [InlineData(new long[] { 400, 0, 500 }, false)]   // no step from a missing reading
+    [InlineData(new long[] { 400, 0, 500 }, false)] // no step from a missing reading
     [InlineData(new long[] { 100, 150, 200, 250, 300, 350, 400 }, true)]
     [InlineData(new long[] { 100, 150, 200, 250, 300, 350, 399 }, false)]
     public void RamJump_StepOrMinute(long[] mb, bool jump) => Assert.Equal(jump, MemoryLogic.RamJump(mb));
@@ -41,7 +43,7 @@ public class MemoryLogicTests
     }
 
     [Fact]
-    public void Budget_SixFastLines_ThenOneEveryThirtySeconds_TwentyAtMost()
+    public void Budget_SixFast_ThenOneIn30s_TwentyAtMost()
     {
         var budget = new MemoryLogic.Budget();
         var allowed = Enumerable.Range(0, 1000).Where(t => budget.Alarm(t)).ToList();
@@ -54,8 +56,8 @@ public class MemoryLogicTests
     {
         var budget = new MemoryLogic.Budget();
         for (var t = 0; t < 500; t++) budget.Alarm(t);
-        Assert.False(budget.Alarm(1098));   // 599 s quiet: still the same, spent incident
-        Assert.True(budget.Alarm(1698));    // 600 s quiet: a new one
+        Assert.False(budget.Alarm(1098)); // 599 s quiet: still the same, spent incident
+        Assert.True(budget.Alarm(1698)); // 600 s quiet: a new one
         Assert.Equal(1, budget.Lines);
 
         var endless = new MemoryLogic.Budget();

@@ -19,16 +19,17 @@ public class RepeatLogTests
     }
 
     [Fact]
-    public void Report_AtTheCap_NewKeyWaitsForAQuietOne_FlushReportsRepeatersOnce()
+    public void AtTheCap_NewKeyWaitsForAQuietOne_FlushReportsRepeaters()
     {
         var log = new RepeatLog(TimeSpan.FromSeconds(60), max: 2);
         Assert.True(log.Report("a", At(0), out _));
         Assert.True(log.Report("b", At(0), out _));
-        Assert.False(log.Report("a", At(50), out _));  // absorbed, and keeps a from going quiet
-        Assert.False(log.Report("c", At(55), out _));  // full and nothing quiet: c is not tracked
-        Assert.True(log.Report("c", At(70), out _));   // b went quiet and made room
-        Assert.Equal(2, log.Skipped);
-        Assert.Equal([("a", 1)], log.Flush(At(200)));  // c never repeated: forgotten unreported
+        Assert.False(log.Report("a", At(50), out _)); // absorbed, and keeps a from going quiet
+        Assert.False(log.Report("c", At(55), out _)); // full and nothing quiet: c is not tracked
+        Assert.True(log.Report("c", At(70), out _)); // b went quiet and made room
+        Assert.False(log.Report("d", At(70), out _)); // a is still busy
+        Assert.Equal(3, log.Skipped);
+        Assert.Equal([("a", 1)], log.Flush(At(200))); // c never repeated: forgotten unreported
         Assert.Empty(log.Flush(At(300)));
     }
 }

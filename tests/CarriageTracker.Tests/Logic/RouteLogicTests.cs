@@ -57,7 +57,7 @@ public class RouteLogicTests
     }
 
     [Fact]
-    public void Choose_RandomSkipsTheRouteStartedLast_UnlessNoneWasStarted()
+    public void Choose_RandomSkipsLastStarted_UnlessNoneWas()
     {
         Assert.Equal(1, Choose(false, false, Snap("ten", null), Snap("nine", null)));
         Assert.Equal(0, Choose(false, false, Snap("x", null), Snap("y", null)));

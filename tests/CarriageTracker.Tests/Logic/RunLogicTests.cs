@@ -8,10 +8,11 @@ public class RunLogicTests
     static DateTime At(double seconds) => T0.AddSeconds(seconds);
     static readonly (int, int) A = (1, 1), B = (1, 2), C = (2, 1), D = (2, 2), E = (3, 1), F = (3, 2);
 
+    static SquadStep Squad(RunState s, double t, params (int, int)[] units) => RunLogic.Squad(s, At(t), false, units, 10);
     static WakeStep Parked(RunState s, double t) => RunLogic.ReadyToArm(s, At(t), false, true, 5f, true);
 
     [Fact]
-    public void ReadyToArm_ArmsThreeSecondsAfterParking_GivesUpTwentyAfterStart()
+    public void ReadyToArm_Arms3sAfterParking_GivesUp20sAfterStart()
     {
         RunState s = new() { Started = T0 }, late = new() { Started = T0 };
         Assert.Equal(WakeStep.Wait, Parked(s, 1));
@@ -61,7 +62,7 @@ public class RunLogicTests
     }
 
     [Fact]
-    public void Squad_AfterALoss_NewUnitsJoinUpToExpected_ThenAreReplacements()
+    public void Squad_AfterALoss_JoinUpToExpected_ThenReplacements()
     {
         var s = new RunState();
         RunLogic.Squad(s, T0, false, [A, B, C], 10, 5);
@@ -72,25 +73,25 @@ public class RunLogicTests
         Assert.Equal([F], step.Replacements);
 
         var noExpected = new RunState();
-        RunLogic.Squad(noExpected, T0, false, [A, B], 10);
-        Assert.Equal([C], RunLogic.Squad(noExpected, At(1), false, [A, C], 10).Replacements);
+        Squad(noExpected, 0, A, B);
+        Assert.Equal([C], Squad(noExpected, 1, A, C).Replacements);
     }
 
     [Fact]
     public void Squad_AssembledAfterQuietOrMaximum_UntilRestored()
     {
         var s = new RunState();
-        RunLogic.Squad(s, T0, false, [A], 10);
-        Assert.False(RunLogic.Squad(s, At(89), false, [A], 10).Assembled);
-        Assert.True(RunLogic.Squad(s, At(90), false, [A], 10).Assembled);
+        Squad(s, 0, A);
+        Assert.False(Squad(s, 89, A).Assembled);
+        Assert.True(Squad(s, 90, A).Assembled);
         s.Restored = true;
-        Assert.False(RunLogic.Squad(s, At(91), false, [A], 10).Assembled);
+        Assert.False(Squad(s, 91, A).Assembled);
 
         var growing = new RunState();
-        RunLogic.Squad(growing, T0, false, [A], 10);
-        Assert.False(RunLogic.Squad(growing, At(60), false, [A, B], 10).Assembled);
-        Assert.False(RunLogic.Squad(growing, At(150), false, [A, B, C], 10).Assembled);
-        Assert.True(RunLogic.Squad(growing, At(240), false, [A, B, C, D], 10).Assembled);
+        Squad(growing, 0, A);
+        Assert.False(Squad(growing, 60, A, B).Assembled);
+        Assert.False(Squad(growing, 150, A, B, C).Assembled);
+        Assert.True(Squad(growing, 240, A, B, C, D).Assembled);
     }
 
     [Fact]
@@ -98,8 +99,8 @@ public class RunLogicTests
     {
         var s = new RunState();
         Assert.False(RunLogic.PastSpawn(s, null, At(100)));
-        RunLogic.Squad(s, T0, false, [A], 10);
-        RunLogic.Squad(s, At(5), false, [A, B], 10);
+        Squad(s, 0, A);
+        Squad(s, 5, A, B);
         Assert.False(RunLogic.PastSpawn(s, null, At(9.9)));
         Assert.True(RunLogic.PastSpawn(s, null, At(10)));
         Assert.False(RunLogic.PastSpawn(s, B, At(14.9)));
@@ -113,7 +114,7 @@ public class RunLogicTests
         => RunLogic.Outcome(s, At(t), remaining, carts, atEnd, Spawn, Max, out _, loop);
 
     [Fact]
-    public void Outcome_NoSpawnAfterTimeout_DoneWhenNoneRemain_TimeoutAfterMaxRun()
+    public void Outcome_NoSpawn_Done_Timeout()
     {
         var s = new RunState { Started = T0 };
         Assert.Equal(RunEnd.None, Look(s, 300, remaining: 0));
@@ -129,18 +130,22 @@ public class RunLogicTests
     public void Outcome_CartLossFlaggedOnce_AndEndsALoopRun()
     {
         static bool Lost(RunState s, double t, int remaining)
-            => RunLogic.Outcome(s, At(t), remaining, 0, false, Spawn, Max, out var lost) is var _ && lost;
+        {
+            RunLogic.Outcome(s, At(t), remaining, 0, false, Spawn, Max, out var lost);
+            return lost;
+        }
 
         var s = new RunState { Started = T0, Spawned = true };
-        Assert.False(Lost(s, 1, 3));   // no cart seen yet
+        Assert.False(Lost(s, 1, 3)); // no cart seen yet
         Look(s, 2);
         Assert.True(Lost(s, 3, 3));
         Assert.False(Lost(s, 4, 3));
+        Assert.Equal(RunEnd.None, Look(s, 5, carts: 0));
         Assert.Equal(RunEnd.LoopCartLost, Look(s, 5, carts: 0, loop: true));
 
         var gone = new RunState { Started = T0, Spawned = true };
         Look(gone, 1);
-        Assert.False(Lost(gone, 2, 0));   // nothing remains to have lost it
+        Assert.False(Lost(gone, 2, 0)); // nothing remains to have lost it
     }
 
     [Fact]

@@ -10,7 +10,6 @@ public sealed class SettingsFixture : IDisposable
 {
     readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
     readonly ConfigFile _scratch;
-    int _n;
 
     public SettingsFixture()
     {
@@ -22,7 +21,7 @@ public sealed class SettingsFixture : IDisposable
     // An entry with no list of acceptable values, so any text can be set.
     internal ConfigEntry<string> Free(string value)
     {
-        var entry = _scratch.Bind("Scratch", "Entry" + _n++, "");
+        var entry = _scratch.Bind("Scratch", Guid.NewGuid().ToString(), "");
         entry.Value = value;
         return entry;
     }

@@ -21,6 +21,7 @@ public class SpawnRangeTests
 
     [Theory]
     [InlineData(true, true, 0f, 90f, 0.001f)]
+    [InlineData(true, true, 0f, 100000f, 0.001f)]
     [InlineData(true, true, 0f, 0.001f, null)]
     [InlineData(true, false, 0f, 0.001f, 75f)]
     [InlineData(false, true, 0f, 0.001f, 75f)]

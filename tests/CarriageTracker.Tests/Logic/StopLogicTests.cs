@@ -13,8 +13,8 @@ public class StopLogicTests
 
     [Theory]
     [InlineData(0, 0, -3200f, -3200f, true)]
-    [InlineData(0, 0, -3040f, -3040f, true)]   // far edges are inside too
-    [InlineData(1, 0, -3040f, -3100f, true)]   // a shared border is in both cells
+    [InlineData(0, 0, -3040f, -3040f, true)] // far edges are inside too
+    [InlineData(1, 0, -3040f, -3100f, true)] // a shared border is in both cells
     [InlineData(0, 0, -3039.9f, -3100f, false)]
     [InlineData(0, 0, -3200.1f, -3100f, false)]
     [InlineData(0, 0, -3100f, -3039.9f, false)]
