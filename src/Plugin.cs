@@ -53,7 +53,8 @@ namespace CarriageTracker
             // Type and message are part of the key, so the same exception type with a different
             // message is logged on its own.
             var key = $"{where}|{e.GetType().FullName}|{e.Message}";
-            // A hundred distinct errors at once are only counted, so the memory stays tidy.
+            // A repeat inside its window is only counted, and so is a new error while a hundred
+            // others are in theirs, so the memory stays tidy.
             if (!Seen.Report(key, System.DateTime.UtcNow, out var repeated)) return;
             // This starts a new window. Example: first at 10:00, then 30 repeats, then again at
             // 10:12 prints "30 more times since it was last written".
