@@ -27,17 +27,21 @@ namespace ProjectM.Gameplay.Systems
 
         public static float Dist2(float3 a, float3 b) => math.distance(new float2(a.x, a.z), new float2(b.x, b.z));
 
-        /// <summary>Whether a connected player's character stands within the range.</summary>
-        public static bool PlayerNear(EntityManager em, float3 pos, float range)
+        /// <summary>Where the connected players' characters stand, read once for a frame's checks.</summary>
+        public static List<float3> Players(EntityManager em)
         {
+            var players = new List<float3>();
             foreach (var ue in em.CreateEntityQuery(ComponentType.ReadOnly<User>()).ToEntityArray(Allocator.Temp))
             {
                 var user = em.GetComponentData<User>(ue);
                 var character = user.LocalCharacter.GetEntityOnServer();
-                if (user.IsConnected && em.Exists(character) && Dist2(Of(em, character), pos) <= range) return true;
+                if (user.IsConnected && em.Exists(character)) players.Add(Of(em, character));
             }
-            return false;
+            return players;
         }
+
+        /// <summary>Whether one of the players stands within the range.</summary>
+        public static bool PlayerNear(List<float3> players, float3 pos, float range) => players.Exists(p => Dist2(p, pos) <= range);
 
         /// <summary>Every entity with the components, disabled ones too.</summary>
         public static NativeArray<Entity> AllWith(EntityManager em, params ComponentType[] types)
@@ -63,6 +67,8 @@ namespace ProjectM.Gameplay.Systems
         {
             var em = EntityManager;
             double now = World.Time.ElapsedTime;
+            var players = Place.Players(em);
+            var carts = Place.AllWith(em, ComponentType.ReadOnly<Script_CarriageData>());
             var query = em.CreateEntityQuery(ComponentType.ReadOnly<GlobalPatrolState>(), ComponentType.ReadOnly<MovePatrolState>(),
                 ComponentType.ReadOnly<UnitCompositionSpawner>());
             foreach (var patrol in query.ToEntityArray(Allocator.Temp))
@@ -72,7 +78,7 @@ namespace ProjectM.Gameplay.Systems
                 var squad = Squad(em, patrol);
                 var source = em.Exists(sp.PositionSource) ? sp.PositionSource : patrol;
                 if (sp.SpawnerState == SpawnerState.WaitingForSpawn && now >= sp.RespawnTime
-                    && Place.PlayerNear(em, Place.Of(em, source), sp.PlayerRange.y))
+                    && Place.PlayerNear(players, Place.Of(em, source), sp.PlayerRange.y))
                 {
                     squad = Spawn(em, World.GetExistingSystemManaged<PrefabCollectionSystem>(), patrol, Place.Of(em, source));
                     sp.SpawnerState = SpawnerState.Spawned;
@@ -97,7 +103,7 @@ namespace ProjectM.Gameplay.Systems
                     else if (now >= at)
                     {
                         _despawnAt.Remove(patrol);
-                        foreach (var cart in CartsOf(em, squad)) em.DestroyEntity(cart);
+                        foreach (var cart in CartsOf(em, carts, squad)) em.DestroyEntity(cart);
                         foreach (var unit in squad) em.DestroyEntity(unit);
                         em.GetBuffer<UnitCompositionActiveUnit>(patrol).Clear();
                         squad.Clear();
@@ -109,7 +115,7 @@ namespace ProjectM.Gameplay.Systems
                 }
                 em.SetComponentData(patrol, sp);
                 em.SetComponentData(patrol, move);
-                Follow(em, patrol, squad);
+                Follow(em, patrol, squad, carts);
             }
         }
 
@@ -127,11 +133,12 @@ namespace ProjectM.Gameplay.Systems
             return squad;
         }
 
-        static List<Entity> CartsOf(EntityManager em, List<Entity> squad)
+        /// <summary>Of the carts of the frame, those whose horse is in the squad.</summary>
+        static List<Entity> CartsOf(EntityManager em, NativeArray<Entity> all, List<Entity> squad)
         {
             var carts = new List<Entity>();
-            foreach (var cart in Place.AllWith(em, ComponentType.ReadOnly<Script_CarriageData>()))
-                if (squad.Contains(em.GetComponentData<Script_CarriageData>(cart).Horse.GetEntityOnServer())) carts.Add(cart);
+            foreach (var cart in all)
+                if (em.Exists(cart) && squad.Contains(em.GetComponentData<Script_CarriageData>(cart).Horse.GetEntityOnServer())) carts.Add(cart);
             return carts;
         }
 
@@ -197,12 +204,12 @@ namespace ProjectM.Gameplay.Systems
         }
 
         /// <summary>The awake units keep their places around the patrol, each cart behind its horse.</summary>
-        static void Follow(EntityManager em, Entity patrol, List<Entity> squad)
+        static void Follow(EntityManager em, Entity patrol, List<Entity> squad, NativeArray<Entity> carts)
         {
             var pos = Place.Of(em, patrol);
             for (int i = 0; i < squad.Count; i++)
                 if (em.IsEnabled(squad[i])) Place.Set(em, squad[i], pos + Offset(i));
-            foreach (var cart in CartsOf(em, squad))
+            foreach (var cart in CartsOf(em, carts, squad))
             {
                 var horse = em.GetComponentData<Script_CarriageData>(cart).Horse.GetEntityOnServer();
                 if (em.IsEnabled(cart) && em.IsEnabled(horse)) Place.Set(em, cart, Place.Of(em, horse) + GameContent.CartBehind);
@@ -222,12 +229,13 @@ namespace ProjectM.Gameplay.Systems
         {
             var em = EntityManager;
             double now = World.Time.ElapsedTime;
+            var players = Place.Players(em);
             foreach (var e in Place.AllWith(em, ComponentType.ReadOnly<DisableWhenNoPlayersInRange>()))
             {
                 bool frozen = em.HasComponent<DisabledDueToNoPlayersInRange>(e);
                 var parked = frozen ? em.GetComponentData<DisabledDueToNoPlayersInRange>(e) : default;
                 var pos = parked.Parked ? parked.ParkedFrom : Place.Of(em, e);
-                if (Place.PlayerNear(em, pos, Range))
+                if (Place.PlayerNear(players, pos, Range))
                 {
                     _aloneSince.Remove(e);
                     if (!frozen) continue;
