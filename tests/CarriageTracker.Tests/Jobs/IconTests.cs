@@ -20,6 +20,8 @@ public class IconTests
         server.Send(".cv start 2");
         server.WaitFor(@"caravan BanditCopper set out");
         server.Ask(".cv mode proxy", @"Ann: Mode proxy\. .*Icons added: 1, removed: 1\.");
+        // A frame for the game to give the new markers their icons, which go with them.
+        server.Send("wait 1");
         server.Ask(".cv mode direct", @"Ann: Mode direct\. .*Icons added: 1, removed: 1");
     }
 }
