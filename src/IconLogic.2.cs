@@ -71,9 +71,9 @@ public static class IconLogic
     }
 
     // One of ours: made by this run at the same spot, or carrying one of our names
-    // with a spawner that is unknown, gone or a caravan.
+    // with a spawner that is none, gone or a caravan.
     public static bool Owned(MarkerFacts m) => m.MadeHere || (m.OneOfOurs
-        && m.Spawner is Spawner.Unknown or Spawner.Gone or Spawner.Caravan);
+        && m.Spawner is Spawner.None or Spawner.Gone or Spawner.Caravan);
 
     /// <summary>
     /// Checks run in order, and the first one that fails gives the reason.
@@ -81,8 +81,8 @@ public static class IconLogic
     public static (IconAct, DropWhy) ForMarker(MarkerFacts m)
     {
         if (!Owned(m)) return (IconAct.Ignore, DropWhy.None);
-        // A marker whose spawner is unknown or gone is dropped even when its route is wanted.
-        if (m.Spawner is Spawner.Unknown or Spawner.Gone) return (IconAct.Drop, DropWhy.Gone);
+        // A marker whose spawner is none or gone is dropped even when its route is wanted.
+        if (m.Spawner is Spawner.None or Spawner.Gone) return (IconAct.Drop, DropWhy.Gone);
         // An owned marker with another spawner can only come from MadeHere, and it is dropped as
         // unwanted.
         if (m.Spawner != Spawner.Caravan || !m.Wanted) return (IconAct.Drop, DropWhy.Unwanted);

@@ -190,13 +190,14 @@ internal static class MemoryWatch
         }
 
         // Only a line the budgets allow goes out.
-        bool alarm = heapRun && _heapLines.Alarm(eleven);
+        bool heapAlarm = heapRun && _heapLines.Alarm(eleven);
+        bool alarm = heapAlarm;
         // Evaluated whatever the heap result, so this budget is asked on every run of process
         // growth or flood.
         if ((ramRun || flood) && _otherLines.Alarm(eleven)) alarm = true;
         if (!alarm) return;
 
-        var lines = heapRun ? _heapLines.Lines : _otherLines.Lines;
+        var lines = heapAlarm ? _heapLines.Lines : _otherLines.Lines;
         var why = new List<string>();
         if (heapRun) why.Add("game heap grows");
         if (ramRun) why.Add("process grows");
