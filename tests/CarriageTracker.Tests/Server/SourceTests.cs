@@ -1,6 +1,6 @@
 using Xunit;
 
-namespace CarriageTracker.Tests.Jobs;
+namespace CarriageTracker.Tests.Server;
 
 /// <summary>Who starts caravans, and the cleanup before removing the mod.</summary>
 public class SourceTests

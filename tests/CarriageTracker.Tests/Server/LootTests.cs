@@ -1,6 +1,6 @@
 using Xunit;
 
-namespace CarriageTracker.Tests.Jobs;
+namespace CarriageTracker.Tests.Server;
 
 /// <summary>The loot container of a robbed carriage, kept while it has loot.</summary>
 public class LootTests

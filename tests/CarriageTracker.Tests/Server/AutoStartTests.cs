@@ -1,6 +1,6 @@
 using Xunit;
 
-namespace CarriageTracker.Tests.Jobs;
+namespace CarriageTracker.Tests.Server;
 
 /// <summary>The mod starting caravans by itself, per act of the players online.</summary>
 public class AutoStartTests

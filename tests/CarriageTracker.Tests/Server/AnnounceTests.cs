@@ -1,6 +1,6 @@
 using Xunit;
 
-namespace CarriageTracker.Tests.Jobs;
+namespace CarriageTracker.Tests.Server;
 
 /// <summary>Caravans setting out, announced to the players online.</summary>
 public class AnnounceTests

@@ -1,6 +1,6 @@
 using Xunit;
 
-namespace CarriageTracker.Tests.Jobs;
+namespace CarriageTracker.Tests.Server;
 
 /// <summary>The caravans on the map, listed and marked for a player.</summary>
 public class ListTests

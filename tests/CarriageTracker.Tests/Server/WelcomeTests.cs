@@ -1,6 +1,6 @@
 using Xunit;
 
-namespace CarriageTracker.Tests.Jobs;
+namespace CarriageTracker.Tests.Server;
 
 /// <summary>The line for a player who comes into the world.</summary>
 public class WelcomeTests

@@ -1,6 +1,6 @@
 using Xunit;
 
-namespace CarriageTracker.Tests.Jobs;
+namespace CarriageTracker.Tests.Server;
 
 /// <summary>The caravans' map icons: on the caravan itself, or on a marker beside it.</summary>
 public class IconTests
