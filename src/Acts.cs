@@ -96,12 +96,12 @@ internal static class Acts
     {
         var best = new Dictionary<int, Boss>();
         var byAct = new Dictionary<int, string>();
-        foreach (var (guid, boss) in Bosses)
+        foreach (var (key, boss) in Bosses)
         {
             if (!best.TryGetValue(boss.Act, out var b) || boss.Level > b.Level)
             {
                 best[boss.Act] = boss;
-                byAct[boss.Act] = guid;
+                byAct[boss.Act] = key;
             }
         }
         return byAct;
@@ -133,7 +133,7 @@ internal static class Acts
 
     public record PlayerAct(int Act, string Boss, int BossLevel, int Drunk, int ByVBlood, int Opened, int Level, bool ByLevel);
 
-    // Strongest boss kill; Opened counts finals among them. Level is the
+    // Strongest boss kill; Opened is the highest act below 4 whose final is among them. Level is the
     // character right now and overrides the kills whenever the mode says
     // so; ByLevel marks the overrides that actually changed the answer.
     public static PlayerAct OfUser(EntityManager em, PrefabCollectionSystem prefabs, Entity userEntity)
@@ -167,11 +167,11 @@ internal static class Acts
                 int a, lvl;
                 string name;
                 var final = false;
-                if (prefabs._PrefabLookupMap.TryGetName(v, out var guid) && guid != null
-                    && Bosses.TryGetValue(guid, out var b))
+                if (prefabs._PrefabLookupMap.TryGetName(v, out var prefabName) && prefabName != null
+                    && Bosses.TryGetValue(prefabName, out var b))
                 {
                     a = b.Act; lvl = b.Level; name = b.Name;
-                    final = Finals.TryGetValue(a, out var f) && f.Equals(guid, StringComparison.OrdinalIgnoreCase);
+                    final = Finals.TryGetValue(a, out var f) && f.Equals(prefabName, StringComparison.OrdinalIgnoreCase);
                 }
                 else
                 {
@@ -179,7 +179,7 @@ internal static class Acts
                     a = OfLevel(lvl);
                     // Falls back to the prefab name, or to the raw hash when the name lookup
                     // fails.
-                    name = guid ?? v.GuidHash.ToString();
+                    name = prefabName ?? v.GuidHash.ToString();
                 }
                 if (a > 0)
                 {
@@ -195,9 +195,9 @@ internal static class Acts
         }
         var byVBlood = ActLogic.ByVBlood(kills);
         var level = LevelOfUser(em, userEntity);
-        var final2 = ActLogic.Of(Settings.PlayerActMode, byVBlood, level);
+        var actByMode = ActLogic.Of(Settings.PlayerActMode, byVBlood, level);
         // ByLevel is true only when the mode produced a different act than the kills alone.
-        return new PlayerAct(final2, boss, Math.Max(0, bossLevel), n, byVBlood, opened, level, final2 != byVBlood);
+        return new PlayerAct(actByMode, boss, Math.Max(0, bossLevel), n, byVBlood, opened, level, actByMode != byVBlood);
     }
 
     public record OnlinePlayer(string Name, PlayerAct Act);

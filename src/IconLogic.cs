@@ -17,23 +17,18 @@ namespace CarriageTracker;
 public static class IconLogic
 {
     /// <summary>
-    /// How far the sail point must go before a carriage counts as moving. Measured in the
-    /// map's world units, which are yards.
-    ///
-    /// A blue map marker always stays where it was put, on land, and never follows the
-    /// carriage. The icon on a caravan does follow it — with some lag when it turns.
+    /// How far a marker may lie from its moving caravan before it counts as moved. Measured in
+    /// the map's world units, which are yards.
     /// </summary>
     public const float MoveMoving = 30f;
 
     /// <summary>
-    /// How far the waypoint on a frozen caravan must go before the caravan counts as
-    /// moved. A frozen caravan is not parked: it drift-reports the waypoint as it syncs
-    /// and avoids whatever it would drive into. Frozen markers are dropped only after
-    /// FrozenMinAge, so marker finding has time to drain.
+    /// The same distance for a frozen caravan. Such a move counts only once the marker is
+    /// FrozenMinAge old.
     /// </summary>
     public const float MoveFrozen = 100f;
 
-    /// <summary>How long a frozen caravan must have sat still before a move of its marker counts.</summary>
+    /// <summary>How old a marker on a frozen caravan must be before a move of it counts.</summary>
     public static readonly TimeSpan FrozenMinAge = TimeSpan.FromMinutes(3);
 
     /// <summary>What an icon stands for, judged from where it belongs.</summary>
@@ -49,9 +44,8 @@ public static class IconLogic
     }
 
     /// <summary>
-    /// What must happen to an icon that stands for a caravan. Only the current and an
-    /// earlier trip are taken away: every other kind is a map marker, and those the
-    /// markers handle.
+    /// What must happen to an icon that stands for a caravan. Off a caravan only a Current or
+    /// Earlier icon is dropped; other cases are left to the markers.
     /// </summary>
     public static (IconAct, DropWhy) ForIcon(IconFacts i)
     {
@@ -107,17 +101,15 @@ public static class IconLogic
     }
 
     /// <summary>
-    /// An icon of the current or an earlier trip with no caravan left to go with it.
+    /// An icon of the current or an earlier kind whose parent no longer exists.
     /// </summary>
     public static bool Orphan(IconKind kind, bool parentExists) =>
         kind is IconKind.Current or IconKind.Earlier && !parentExists;
 
     /// <summary>
-    /// Did a live marker's spot move this far. For a frozen caravan the waypoint
-    /// drift-reports as it syncs and avoids obstacles, so it only counts once the
-    /// caravan has sat still for FrozenMinAge — by when any reported move has
-    /// landed. A move by hand on a frozen caravan counts after the same wait, however
-    /// short. A moving caravan reports honestly and needs no grace.
+    /// Did a live marker's spot move this far. For a frozen caravan it only counts once the
+    /// marker is FrozenMinAge old. A move by hand on a frozen caravan counts after the same
+    /// wait, whatever the distance. A moving caravan needs no wait.
     /// </summary>
     public static bool MovedFar(bool frozen, float dist, TimeSpan? age, bool byHand = false)
     {

@@ -26,7 +26,7 @@ internal static class Icons
     internal static int Live;
     internal static int InWorld;
 
-    // The icons the mod is made of right now, gathered once for one pass, so
+    // The icon kinds the mod uses right now, gathered once for one pass, so
     // the pass does not read the config for every entity.
     internal static (int Target, HashSet<int> Own, HashSet<int> Every) Kinds()
     {
@@ -39,7 +39,7 @@ internal static class Icons
     internal static IconKind KindOf(int guid, (int Target, HashSet<int> Own, HashSet<int> Every) k)
         => IconLogic.KindOf(guid, k.Target, k.Own, k.Every);
 
-    // The icons mine: the current one and the old ones recorded in the config.
+    // Our icons: the current one and the old ones recorded in the config.
     // (Known presets are not "old" of anything, they are availability, not history.)
     public static HashSet<int> Ours()
     {
@@ -99,7 +99,7 @@ internal static class Icons
         var made = 0;
         var pruned = 0;
         var global = 0;
-        var orphans = 0;
+        var inWorld = 0;
         var icons = Queries.Get(em, "MapIconTargetEntity+PrefabGUID", false,
             ComponentType.ReadOnly<MapIconTargetEntity>(), ComponentType.ReadOnly<PrefabGUID>());
         using (var entities = icons.ToEntityArray(Allocator.Temp))
@@ -109,28 +109,28 @@ internal static class Icons
                 if (Doomed.IsDying(icon)) continue;
                 var guid = em.GetComponentData<PrefabGUID>(icon);
                 var kind = KindOf(guid.GuidHash, (iconGuid, own, all));
-                if (kind == default) continue;
+                if (kind == IconKind.Other) continue;
 
                 var map = em.GetComponentData<MapIconTargetEntity>(icon);
                 var target = map.TargetEntity.GetEntityOnServer();
                 var alive = em.Exists(target);
                 var caravan = alive && Caravans.IsCaravanEntity(em, prefabs, target);
                 var onEntity = !alive && Caravans.Has<Attach>(em, icon);
-                if (caravan || !alive && !onEntity) orphans++;
+                if (caravan || !alive && !onEntity) inWorld++;
 
                 var key = (target.Index, target.Version);
                 var (act, why) = IconLogic.ForIcon(new IconFacts(kind, alive, caravan, onEntity,
                     caravan && wanted.ContainsKey(key), keep.Contains(key)));
 
                 if (act == IconAct.Keep) { keep.Add(key); if (MakeGlobal(em, icon)) global++; }
-                else if (act != default) drop.Add((icon, why));
+                else if (act != IconAct.Ignore) drop.Add((icon, why));
             }
         }
 
         foreach (var (icon, why) in drop) { Doomed.Kill(em, icon, now); Count(DroppedBy, why); }
         pruned = drop.Count;
         Dropped += pruned;
-        InWorld = orphans - pruned;
+        InWorld = inWorld - pruned;
 
         if (!prefabs._PrefabGuidToEntityMap.TryGetValue(new PrefabGUID(iconGuid), out var prefab))
         {
@@ -155,7 +155,7 @@ internal static class Icons
             Made++;
         }
         Live = keep.Count + made;
-        InWorld = orphans - pruned + made;
+        InWorld = inWorld - pruned + made;
         return (made, pruned, global);
     }
 }

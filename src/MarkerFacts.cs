@@ -1,7 +1,7 @@
 namespace CarriageTracker;
 
 /// <summary>
-/// What a placed marker looks like: which template it was stamped from, and weather
+/// What a placed marker looks like: who made it, what spawned it, and whether
 /// it is one of ours. Only facts, no decisions.
 /// </summary>
 public record MarkerFacts(bool MadeHere, bool OneOfOurs, Spawner Spawner, bool Wanted,

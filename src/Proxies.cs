@@ -271,17 +271,17 @@ internal static class Proxies {
                 Caravans.Caravan c = null;
                 // c is set only when this is true; the MovedFar check below runs only in that
                 // case, so c is never null there.
-                bool wanted0 = facts.Spawner == Spawner.Caravan && byTarget.TryGetValue(sk, out c);
+                bool caravanLive = facts.Spawner == Spawner.Caravan && byTarget.TryGetValue(sk, out c);
                 bool currentKind = RequestsOneOf(em, p, wanted) || CarriesOneOf(em, p, wanted);
                 bool movedFar = false;
-                if (wanted0 && currentKind) {
+                if (caravanLive && currentKind) {
                     // Age is null for a proxy absent from MadeAt, such as a foreign one.
                     TimeSpan? age = MadeAt.TryGetValue(Key(p), out DateTime madeAt) ? now - madeAt : null;
                     movedFar = IconLogic.MovedFar(c.Frozen, Caravans.Dist2(Caravans.PositionOf(em, p), c.Pos), age,
                         S.ByHand.Contains(Key(p)));
                 }
                 (IconAct act, DropWhy why) = IconLogic.ForMarker(facts with {
-                    Wanted = wanted0, CurrentKind = currentKind,
+                    Wanted = caravanLive, CurrentKind = currentKind,
                     Moved = movedFar, Covered = covered.Contains(sk),
                 });
                 if (act == IconAct.Keep) {

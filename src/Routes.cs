@@ -122,7 +122,7 @@ internal static class Routes
             // Static and never reset, so the warning appears at most once per process even if the
             // count drops and rises again.
             _warnedExtra = true;
-            Plugin.Warn($"CarriageTracker: {result.Count} carriage routes where the game has {15}. " +
+            Plugin.Warn($"CarriageTracker: {result.Count} carriage routes where the game has 15. " +
                 "If .cvdiag trial was used, the game may have kept a copy: " +
                 ".cvdiag trialfind shows them, .cvdiag trialclean <index:version> removes one.");
         }
@@ -149,9 +149,9 @@ internal static class Routes
                 // The flag is true when the first route lies further east: x of 120 and 80 names
                 // the first east and the second west. After the ascending sort the first normally
                 // has the smaller or an equal x, so it is named west.
-                var west = Caravans.PositionOf(em, result[i].Patrol).x > Caravans.PositionOf(em, result[i + 1].Patrol).x;
-                result[i] = result[i] with { Side = west ? "east" : "west" };
-                result[i + 1] = result[i + 1] with { Side = west ? "west" : "east" };
+                var firstEast = Caravans.PositionOf(em, result[i].Patrol).x > Caravans.PositionOf(em, result[i + 1].Patrol).x;
+                result[i] = result[i] with { Side = firstEast ? "east" : "west" };
+                result[i + 1] = result[i + 1] with { Side = firstEast ? "west" : "east" };
             }
             i = j;
         }
