@@ -9,7 +9,7 @@ using System.Text;
 
 namespace CarriageTracker;
 
-/// <summary>The mod's console output: packing a list into lines under the server's chat limit.</summary>
+/// <summary>The mod's chat output: packing a list into lines under the server's chat limit.</summary>
 /// <remarks>
 /// Size is checked in bytes, not characters: a Cyrillic character takes two bytes in UTF-8.
 /// </remarks>

@@ -31,7 +31,6 @@ public static class ChatText
             i += step;
         }
         var cutText = text.Substring(0, i);
-        // A tag cut off before its closing > is dropped.
         var tag = cutText.LastIndexOf('<');
         // Only the last "<" is checked. Text cut inside a markup tag loses the partial tag, so no
         // half-open tag reaches the chat.

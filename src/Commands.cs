@@ -54,29 +54,29 @@ public class Commands
 
         em = world.EntityManager;
         var you = Caravans.PositionOf(em, ctx.Event.SenderCharacterEntity);
-        var line = new List<(Caravans.Caravan, float, string)>();
+        var cars = new List<(Caravans.Caravan, float, string)>();
         foreach (var car in Tracker.Current)
-            line.Add((car, Caravans.Dist2(car.Pos, you), Caravans.Direction(lang, car.Pos.x - you.x, car.Pos.z - you.z)));
+            cars.Add((car, Caravans.Dist2(car.Pos, you), Caravans.Direction(lang, car.Pos.x - you.x, car.Pos.z - you.z)));
 
         // Sorted in ascending Dist2, so index 0 is the nearest. Mark sorts again from the player's
         // position at that moment, so if the player moved or a new check ran after list, the same
         // number can pick another caravan.
-        line.Sort((a, b) => a.Item2.CompareTo(b.Item2));
-        return line;
+        cars.Sort((a, b) => a.Item2.CompareTo(b.Item2));
+        return cars;
     }
 
     [Command("list", shortHand: "l", description: "Caravans on the map, nearest first")]
     public void List(ChatCommandContext ctx)
     {
         var lang = Lang.Of(ctx);
-        var line = Sorted(ctx, out var em);
-        if (line == null) return;
-        if (line.Count == 0) { ctx.Reply(L.T(lang, "list.empty")); return; }
+        var cars = Sorted(ctx, out _);
+        if (cars == null) return;
+        if (cars.Count == 0) { ctx.Reply(L.T(lang, "list.empty")); return; }
 
-        ctx.Reply(L.T(lang, "list.head", line.Count));
-        for (var i = 0; i < line.Count; i++)
+        ctx.Reply(L.T(lang, "list.head", cars.Count));
+        for (var i = 0; i < cars.Count; i++)
         {
-            var (car, dist, dir) = line[i];
+            var (car, dist, dir) = cars[i];
             // Numbers shown are i + 1, the same 1-based numbers that mark accepts.
             ctx.Reply(L.T(lang, "list.item", i + 1, Routes.Name(lang, car.Route, car.Patrol),
                 Math.Round(dist), dir, car.Note.In(lang)));
@@ -87,13 +87,13 @@ public class Commands
     public void Mark(ChatCommandContext ctx, int number = 1)
     {
         var lang = Lang.Of(ctx);
-        var line = Sorted(ctx, out var em);
-        if (line == null) return;
-        if (line.Count == 0) { ctx.Reply(L.T(lang, "list.empty")); return; }
+        var cars = Sorted(ctx, out var em);
+        if (cars == null) return;
+        if (cars.Count == 0) { ctx.Reply(L.T(lang, "list.empty")); return; }
         // The number is 1-based, and the default 1 means the nearest caravan.
-        if (number < 1 || number > line.Count) { ctx.Reply(L.T(lang, "mark.bad", number)); return; }
+        if (number < 1 || number > cars.Count) { ctx.Reply(L.T(lang, "mark.bad", number)); return; }
 
-        var (car, dist, dir) = line[number - 1];
+        var (car, dist, dir) = cars[number - 1];
         SetMarker(ctx, em, car.Pos);
         ctx.Reply(L.T(lang, "mark.ok", Routes.Name(lang, car.Route, car.Patrol), Math.Round(dist), dir, car.Note.In(lang)));
     }
@@ -214,7 +214,7 @@ public class Commands
         if (served.Count == 0) { ctx.Reply(L.T(lang, "act.noroutes", L.Act(lang, act.Act))); return; }
         if (!served.Contains(act.Act)) ctx.Reply(L.T(lang, "act.empty", L.Act(lang, act.Act), L.ActList(lang, served)));
 
-        var names2 = new List<string>();
+        var routeNames = new List<string>();
         foreach (var route in Routes.All(em, prefabs!))
         {
             // Excluded routes are left out, and names are added only once because several routes
@@ -222,10 +222,10 @@ public class Commands
             if (Settings.Excluded(route.Key)) continue;
             var rn = Routes.Name(lang, route);
             // A route is kept when any of its acts is in the served set.
-            if (Acts.OfRoute(em, prefabs!, route).Acts.Overlaps(served) && !names2.Contains(rn)) names2.Add(rn);
+            if (Acts.OfRoute(em, prefabs!, route).Acts.Overlaps(served) && !routeNames.Contains(rn)) routeNames.Add(rn);
         }
 
-        foreach (var line in ChatLines.Pack(names2, ", ", L.T(lang, "act.routes", L.ActList(lang, served), "")))
+        foreach (var line in ChatLines.Pack(routeNames, ", ", L.T(lang, "act.routes", L.ActList(lang, served), "")))
             ctx.Reply(line);
     }
 
@@ -240,7 +240,7 @@ public class Commands
         if (!Settings.TryParseIcon(icon, out var guid)) { ctx.Reply(L.T(lang, "icon.bad", icon, Settings.IconPresetNames)); return; }
 
         // The guid must name a prefab entity that has MapIconData; if not, nothing is changed.
-        if (!prefabs!._PrefabGuidToEntityMap.TryGetValue(new PrefabGUID(guid), out var icon0) || !Caravans.Has<MapIconData>(em, icon0))
+        if (!prefabs!._PrefabGuidToEntityMap.TryGetValue(new PrefabGUID(guid), out var iconEntity) || !Caravans.Has<MapIconData>(em, iconEntity))
         { ctx.Reply(L.T(lang, "icon.notmap", icon)); return; }
 
         // Settings are written only when the icon really changes. The new guid is taken out of the
@@ -379,13 +379,13 @@ public class Commands
             if (minutes > 0) AutoStart.Restart();
         }
 
-        var on = Settings.AutoInterval.Value;
+        var interval = Settings.AutoInterval.Value;
         ctx.Reply(SourceText(lang));
         // In game-only mode only the source line is shown.
         if (Settings.GameOnly) return;
-        if (on <= 0) { ctx.Reply(L.T(lang, "auto.off")); return; }
+        if (interval <= 0) { ctx.Reply(L.T(lang, "auto.off")); return; }
 
-        ctx.Reply(L.T(lang, "auto.status", on,
+        ctx.Reply(L.T(lang, "auto.status", interval,
             Settings.LeaderScope ? L.T(lang, "auto.scope.leader") : L.T(lang, "auto.scope.all"),
             Settings.AutoMaxPerAct.Value, Settings.AutoMaxTotal.Value, Starter.AutoCount(0)));
 
@@ -424,7 +424,7 @@ public class Commands
                 "mod" => "Mod",
                 "game" => "Game",
                 "both" => "Both",
-                _ => (string?)null
+                _ => null
             };
             if (value == null) { ctx.Reply("mod | game | both"); return; }
 

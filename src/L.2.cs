@@ -22,7 +22,7 @@ internal static partial class L
     /// <summary>Uses the language a player saved.</summary>
     public static void Use(ulong platformId) => _lang = Languages.Of(platformId);
 
-    /// <summary>Sets the wording an answer uses; a name that is not a known language is ignored.</summary>
+    /// <summary>Sets the wording an answer uses; a name that is not a known language sets the server-wide default.</summary>
     public static void Use(string lang) => _lang = Known(lang) ? lang : null;
 
     /// <summary>
@@ -76,7 +76,7 @@ internal static partial class L
     }
 
     /// <summary>A route's name, plus ", east"/", west" when a side is given.</summary>
-    public static string Route(string? key, string side = null!)
+    public static string Route(string? key, string? side = null)
     {
         // A null or empty key gives "?" with no side added.
         if (string.IsNullOrEmpty(key)) return "?";

@@ -238,8 +238,8 @@ internal static partial class L
     /// <summary>
     /// The Russian table overrides English key by key and may be missing entries. Its "act.name"
     /// begins in lower case because it is inserted mid-sentence, as in "act.none" and "act.mine".
-    /// The region names are kept as in English. Route names arrive here already quoted with «», so
-    /// callers pass the bare name in both languages.
+    /// The region names are kept as in English. The Russian templates put route names in «» themselves,
+    /// so callers pass the bare name in both languages.
     /// </summary>
     static readonly Dictionary<string, string> Ru = new()
     {

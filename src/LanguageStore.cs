@@ -12,7 +12,7 @@ namespace CarriageTracker;
 ///
 /// These choices are worth nothing if they are lost, so this is its own file: read once,
 /// rewritten as a whole on a change, kept beside the mod and nowhere else. A failed write
-/// refuses the change and returns false, so its caller reports it rather than let it die in
+/// keeps the change in memory only, to be tried again, and returns false, so its caller reports it rather than let it die in
 /// the log.
 /// </summary>
 public sealed class LanguageStore

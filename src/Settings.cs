@@ -93,7 +93,7 @@ internal static class Settings
         // The preset list in the text is built from IconPresets, so a new preset shows up here
         // without editing the text.
         Icon = cfg.Bind("Map", "Icon", "merchant",
-            "Map icon for caravans: " + string.Join(", ", IconPresets.Keys) +
+            "Map icon for caravans: " + IconPresetNames +
             " or the PrefabGUID number of any map icon (list: .cv icons). The game has no wagon icon, and a " +
             "server mod can't send new pictures to players, so the icon is one of the game's own. Change in " +
             "game with .cv icon <name|number>.");
