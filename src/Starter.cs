@@ -112,7 +112,7 @@ namespace CarriageTracker
             Type? type = GameTypes.Find(name);
             // Il2CppType.From maps the interop proxy type to the runtime type, which
             // ComponentType.ReadWrite needs.
-            ComponentType? result = type == null ? (ComponentType?)null : ComponentType.ReadWrite(Il2CppInterop.Runtime.Il2CppType.From(type));
+            ComponentType? result = type == null ? null : ComponentType.ReadWrite(Il2CppInterop.Runtime.Il2CppType.From(type));
             if (type == null) Plugin.Warn($"CarriageTracker start: game type {name} not found");
             Tags[name] = result;
             return result;
@@ -344,7 +344,7 @@ namespace CarriageTracker
             if (run.State.Phase == RunPhase.Armed) Arm(em, run);
             else
             {
-                SetField(sp, "PlayerRange", new float2(0f, 0.001f));
+                SetField(sp, "PlayerRange", new float2(0f, SpawnRange.BlockedY));
                 em.SetComponentData(patrol, (UnitCompositionSpawner)sp);
             }
 
@@ -400,7 +400,7 @@ namespace CarriageTracker
             object sp = em.GetComponentData<UnitCompositionSpawner>(run.Patrol);
             // A PlayerRange Y this large puts any player in range, and with the timers zeroed the
             // spawner has no wait left.
-            SetField(sp, "PlayerRange", new float2(0f, 100000f));
+            SetField(sp, "PlayerRange", new float2(0f, SpawnRange.StartY));
             foreach (string name in TimingFields) SetField(sp, name, 0);
             // RespawnTime goes back to its default too, so no stored respawn time remains on the
             // spawner.
@@ -576,7 +576,7 @@ namespace CarriageTracker
             _nextUpdate = now.AddSeconds(1);
             // Settings are clamped to minimums: at least 1 minute of spawn timeout, 10 minutes of
             // run length and 5 units per squad. Example: MaxRunMinutes set to 3 acts as 10.
-            int s = Math.Max(1, Settings.SpawnTimeoutMinutes.Value);
+            int spawnTimeout = Math.Max(1, Settings.SpawnTimeoutMinutes.Value);
             int limit = Math.Max(10, Settings.MaxRunMinutes.Value);
             int maxSquad = Math.Max(5, Settings.MaxSquadSize.Value);
 
@@ -592,7 +592,7 @@ namespace CarriageTracker
                 // The fault of one run stays its own.
                 try
                 {
-                    if (UpdateRun(em, prefabs, run, now, s, limit, maxSquad)) Runs.RemoveAt(i);
+                    if (UpdateRun(em, prefabs, run, now, spawnTimeout, limit, maxSquad)) Runs.RemoveAt(i);
                     // Reset after every pass without an exception, so only errors in a row count
                     // toward the limit.
                     run.Errors = 0;
@@ -607,7 +607,7 @@ namespace CarriageTracker
                     if (run.Errors >= 10)
                     {
                         // Ten errors in a row: the run is broken, restore the spawner and move on.
-                        try { Finish(em, run, $"given up after 10 errors in a row"); }
+                        try { Finish(em, run, "given up after 10 errors in a row"); }
                         catch (Exception fe) { Plugin.Error($"CarriageTracker start: route {run.Route} can't be finished: {fe.Message}"); }
                         Runs.RemoveAt(i);
                     }
@@ -637,15 +637,15 @@ namespace CarriageTracker
             // waits for a spawn, and answers Wait, GiveUp or go on to arm.
             if (state.Phase == RunPhase.Waking)
             {
-                Progress? w = Routes.StopsOf(em, run.Patrol);
+                Progress? stops = Routes.StopsOf(em, run.Patrol);
                 float dist = Caravans.Dist2(pos, run.StartPos);
                 var spawner = em.GetComponentData<UnitCompositionSpawner>(run.Patrol);
                 string wakeState = spawner.SpawnerState.ToString();
                 WakeStep wake = RunLogic.ReadyToArm(state, now, Routes.MoveStatus(em, run.Patrol) == "WaitForDespawn",
-                                                     w?.AtStart ?? false, dist, wakeState == "WaitingForSpawn");
+                                                     stops?.AtStart ?? false, dist, wakeState == "WaitingForSpawn");
                 // Wait ends the pass here: before arming there is no squad to watch.
                 if (wake == WakeStep.Wait) return false;
-                string info = $"stop {w?.Log} at ({Math.Round(pos.x)}, {Math.Round(pos.z)}), " +
+                string info = $"stop {stops?.Log} at ({Math.Round(pos.x)}, {Math.Round(pos.z)}), " +
                               $"{Math.Round(dist)} m from its last stop, " +
                               $"spawner {wakeState}, {Math.Round((now - state.Started).TotalSeconds)} s after waking";
                 if (wake == WakeStep.GiveUp)
@@ -693,7 +693,7 @@ namespace CarriageTracker
                 // first, or within 20 of the starting position, in which case it must walk to the
                 // first stop.
                 if (run.Reset && at != null && !at.AtStart) Plugin.Warn($"{where}, although the route was put back to the start");
-                else if (run.Reset && dist < 20) Plugin.Warn($"{where}; put back to the start, but it appeared where the route stood: it walks to the first stop first");
+                else if (run.Reset && dist < RunLogic.SamePlace) Plugin.Warn($"{where}; put back to the start, but it appeared where the route stood: it walks to the first stop first");
                 else Plugin.Info(where);
             }
             // Replacements and units over the limit are removed with their carts.
@@ -915,7 +915,7 @@ namespace CarriageTracker
         /// Used until learning succeeds, and as the fallback for each value learning leaves
         /// unknown; Learned false marks them as not read from the game.
         /// </summary>
-        private static readonly Normal Defaults = new Normal(90f, 1, 1000, 2700, false);
+        private static readonly Normal Defaults = new Normal(SpawnRange.NormalY, 1, SpawnRange.NormalMinRespawn, SpawnRange.NormalMaxRespawn, false);
         private static Normal _normal = Defaults;
 
         /// <summary>
@@ -951,12 +951,12 @@ namespace CarriageTracker
                     timers.Add((Num(Caravans.Field(o, "RespawnTimeModifier")),
                                 Num(Caravans.Field(o, "MinRespawnTime")), Num(Caravans.Field(o, "MaxRespawnTime"))));
                 }
-                float? norm = SpawnRange.LearnRange(ranges);
-                (double, double, double)? dft = SpawnRange.LearnTimers(timers);
+                float? learnedRange = SpawnRange.LearnRange(ranges);
+                (double, double, double)? learnedTimers = SpawnRange.LearnTimers(timers);
                 // Each value falls back on its own, so a learned range can be paired with default
                 // timers while Learned stays false and learning goes on.
-                _normal = new Normal(norm ?? Defaults.RangeY, dft?.Item1 ?? Defaults.Modifier,
-                                           dft?.Item2 ?? Defaults.MinRespawn, dft?.Item3 ?? Defaults.MaxRespawn, norm != null && dft != null);
+                _normal = new Normal(learnedRange ?? Defaults.RangeY, learnedTimers?.Item1 ?? Defaults.Modifier,
+                                           learnedTimers?.Item2 ?? Defaults.MinRespawn, learnedTimers?.Item3 ?? Defaults.MaxRespawn, learnedRange != null && learnedTimers != null);
                 if (_normal.Learned)
                 {
                     // ownDefaults only changes the wording of the log line.
@@ -969,8 +969,8 @@ namespace CarriageTracker
                 else if (!_learnWarned)
                 {
                     _learnWarned = true;
-                    Plugin.Warn($"CarriageTracker: normal spawner values not read from the game yet: range {(norm != null ? "known" : "unknown")} " +
-                                $"({ranges.Count} other patrols), respawn timers {(dft != null ? "known" : "unknown")} ({timers.Count} carriage routes). " +
+                    Plugin.Warn($"CarriageTracker: normal spawner values not read from the game yet: range {(learnedRange != null ? "known" : "unknown")} " +
+                                $"({ranges.Count} other patrols), respawn timers {(learnedTimers != null ? "known" : "unknown")} ({timers.Count} carriage routes). " +
                                 $"The mod's defaults stand in (range {Defaults.RangeY} m, respawn {Defaults.MinRespawn}-{Defaults.MaxRespawn} s); looked at again every 30 s");
                 }
             }
@@ -1034,7 +1034,7 @@ namespace CarriageTracker
             // The keys are copied first because the dictionary can't change while it is
             // enumerated; a ticket whose patrol key matches no current route is removed.
             foreach (ValueTuple<int, int> key in tickets)
-                if (!Routes.All(em, prefabs).Exists(r => Key(r.Patrol) is var k && k.Item1 == key.Item1 && k.Item2 == key.Item2))
+                if (!Routes.All(em, prefabs).Exists(r => Key(r.Patrol) == key))
                     RepairQueue.Remove(key);
         }
 
@@ -1083,8 +1083,8 @@ namespace CarriageTracker
             // writing the spawner.
             bool range = Caravans.Field(sp, "PlayerRange") is float2 pr && SpawnRange.IsStart(pr.x, pr.y);
             bool timers = TimersZero(sp);
-            bool mark = Tag("DisableWhenNoPlayersInRange") is ComponentType nt && !em.HasComponent(r.Patrol, nt);
-            if (!range && !timers && !mark) return false;
+            bool noFreeze = Tag("DisableWhenNoPlayersInRange") is ComponentType freeze && !em.HasComponent(r.Patrol, freeze);
+            if (!range && !timers && !noFreeze) return false;
 
             Normal normal = NormalOf(em, r.Patrol);
             // X goes back to 0 and Y to the normal range.
@@ -1097,7 +1097,7 @@ namespace CarriageTracker
             // written in any case.
             AddTag(em, r.Patrol, "DisableWhenNoPlayersInRange");
             Plugin.Info($"CarriageTracker: route {r.Key} patrol {r.Patrol.Index}:{r.Patrol.Version} had start settings left " +
-                        $"(range {range}, timers {timers}, no freeze {mark}), restored");
+                        $"(range {range}, timers {timers}, no freeze {noFreeze}), restored");
             return true;
         }
 
@@ -1247,7 +1247,7 @@ namespace CarriageTracker
         /// <summary>True for the trial copy itself and for recently removed trial patrols.</summary>
         public static bool IsTrial(Entity patrol) => _trial is { Clone: var c } && c == patrol || TrialGone.Contains(patrol);
 
-        // Logs a trial line and keeps the last 80 for .cv status.
+        // Logs a trial line and keeps the last 80 for .cvdiag trialinfo.
         private static void TrialNote(string text)
         {
             // Notes use local time, the rest of this class uses UTC.
@@ -1328,7 +1328,7 @@ namespace CarriageTracker
                 // half-made copy.
                 _trial = t;
                 int units = em.HasBuffer<UnitCompositionActiveUnit>(clone) ? em.GetBuffer<UnitCompositionActiveUnit>(clone).Length : 0;
-                if (units > 0) { DynamicBuffer<UnitCompositionActiveUnit> buf = em.GetBuffer<UnitCompositionActiveUnit>(clone); buf.Clear(); }
+                if (units > 0) em.GetBuffer<UnitCompositionActiveUnit>(clone).Clear();
                 int followers = ClearBufferNamed(em, clone, "FollowerBuffer");
                 ClearBufferNamed(em, clone, "WaypointTargetBufferEntry");
                 if (Routes.ActiveUnits(em, clone).Count > 0) throw new InvalidOperationException("the copy still lists the source's units");
@@ -1372,9 +1372,9 @@ namespace CarriageTracker
                 string tag = "kept the scene tag";
                 // Unless keepTag is set, StoreSubSceneEntity is removed from the copy; TrialFind
                 // reports patrols without that tag.
-                if (!keepTag && Tag("StoreSubSceneEntity") is ComponentType tag2 && em.HasComponent(clone, tag2))
+                if (!keepTag && Tag("StoreSubSceneEntity") is ComponentType sceneTag && em.HasComponent(clone, sceneTag))
                 {
-                    em.RemoveComponent(clone, tag2);
+                    em.RemoveComponent(clone, sceneTag);
                     tag = "scene tag removed";
                 }
                 else if (!keepTag) tag = "had no scene tag to remove";
@@ -1446,12 +1446,12 @@ namespace CarriageTracker
             // Each group's start index and count, plus a horse flag per unit entry, are handed to
             // StopLogic.GuardSlots, which returns the entry indexes to replace.
             var groups = new List<(int start, int count)>();
-            DynamicBuffer<UnitCompositionGroupEntry> go = em.GetBuffer<UnitCompositionGroupEntry>(patrol);
-            for (int i = 0; i < go.Length; i++) groups.Add((go[i].UnitsStartIndex, go[i].UnitsCount));
+            DynamicBuffer<UnitCompositionGroupEntry> groupEntries = em.GetBuffer<UnitCompositionGroupEntry>(patrol);
+            for (int i = 0; i < groupEntries.Length; i++) groups.Add((groupEntries[i].UnitsStartIndex, groupEntries[i].UnitsCount));
             DynamicBuffer<UnitCompositionGroupUnitEntry> entries = em.GetBuffer<UnitCompositionGroupUnitEntry>(patrol);
             var horses = new List<bool>();
             for (int i = 0; i < entries.Length; i++)
-                horses.Add(entries[i].Unit is PrefabGUID g && Caravans.Classify(prefabs, g).Item1 == Kind.Horse);
+                horses.Add(Caravans.Classify(prefabs, entries[i].Unit).Item1 == Kind.Horse);
             List<int> slots = StopLogic.GuardSlots(groups, horses);
             if (slots.Count == 0) throw new InvalidOperationException("the squad has no guard to replace");
             foreach (int i in slots)
@@ -1659,14 +1659,14 @@ namespace CarriageTracker
             if (run != null) { try { Finish(em, run, "trial removed"); } catch (Exception e) { Plugin.Error($"CarriageTracker trial: its start can't be finished: {e.Message}"); } Runs.Remove(run); }
             // Without withSquad no units are destroyed, since the copy's lists may still name the
             // source's squad; only the remembered cart goes.
-            var some = withSquad ? Routes.ActiveUnits(em, patrol) : new List<Entity>();
-            List<Entity> carts = Routes.CartsOf(em, some);
+            var units = withSquad ? Routes.ActiveUnits(em, patrol) : new List<Entity>();
+            List<Entity> carts = Routes.CartsOf(em, units);
             if (cart != Entity.Null && em.Exists(cart) && !carts.Contains(cart)) carts.Add(cart);
             foreach (Entity c in carts) DestroyUtility.Destroy(em, c, DestroyDebugReason.None);
-            foreach (Entity u in some) DestroyUtility.Destroy(em, u, DestroyDebugReason.None);
+            foreach (Entity u in units) DestroyUtility.Destroy(em, u, DestroyDebugReason.None);
             Doomed.Kill(em, patrol, DateTime.UtcNow);
 
-            string msg = withSquad ? $"The {what} (patrol {patrol.Index}:{patrol.Version}) is removed with {some.Count} units and {carts.Count} carts."
+            string msg = withSquad ? $"The {what} (patrol {patrol.Index}:{patrol.Version}) is removed with {units.Count} units and {carts.Count} carts."
                                    : $"The {what} (patrol {patrol.Index}:{patrol.Version}) is removed alone: its lists still held the source route's squad, which is left as it is.";
             TrialNote(msg);
             return msg;
@@ -1680,7 +1680,7 @@ namespace CarriageTracker
             if (!IsTrial(patrol) || !em.Exists(patrol)) return;
             var sp = em.GetComponentData<UnitCompositionSpawner>(patrol);
             if (Caravans.Field(sp, "PlayerRange") is not float2 r) return;
-            SetRangeY(em, patrol, sp, r.x, 0.001f);
+            SetRangeY(em, patrol, sp, r.x, SpawnRange.BlockedY);
         }
 
         /// <summary>.cvdiag trialfind: where all carriage patrols stand and whether they have the scene tag.</summary>
