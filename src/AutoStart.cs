@@ -105,26 +105,26 @@ internal static class AutoStart
     // force skips the interval, and with nobody online says so
     public static List<(bool Started, LateText Text)> Run(EntityManager em, PrefabCollectionSystem prefabs, bool force)
     {
-        List<(bool Started, LateText Text)> Results = [];
-        if (Starter.Paused) { Results.Add((false, new LateText(lang => L.T(lang, "cleanup.paused")))); return Results; }
+        List<(bool Started, LateText Text)> results = [];
+        if (Starter.Paused) { results.Add((false, new LateText(lang => L.T(lang, "cleanup.paused")))); return results; }
         if (Settings.GameOnly)
         {
-            Results.Add((false, new LateText(lang => L.T(lang, "auto.gameonly"))));
-            return Results;
+            results.Add((false, new LateText(lang => L.T(lang, "auto.gameonly"))));
+            return results;
         }
         GameCheck.Ensure();
         if (!GameCheck.StartsOk)
         {
-            Results.Add((false, new LateText(lang => L.T(lang, "start.broken", GameCheck.Missing))));
-            return Results;
+            results.Add((false, new LateText(lang => L.T(lang, "start.broken", GameCheck.Missing))));
+            return results;
         }
         var online = Acts.Online(em, prefabs);
         if (online.Count == 0)
         {
             // On a timed tick an empty server is not worth a message, so nothing is returned at
             // all.
-            if (force) Results.Add((false, new LateText(lang => L.T(lang, "auto.nobody"))));
-            return Results;
+            if (force) results.Add((false, new LateText(lang => L.T(lang, "auto.nobody"))));
+            return results;
         }
         List<int> playerActs = [];
         // In leader scope only the leader's act counts; otherwise each distinct act appears once.
@@ -161,7 +161,7 @@ internal static class AutoStart
             // The empty-act mode decides which covered acts a player act maps to; an empty answer
             // is reported per player act.
             var byPlayer = ActLogic.Served(playerAct, covered, Settings.EmptyActMode);
-            if (byPlayer.Count == 0) Results.Add((false, new LateText(lang => L.T(lang, "auto.noroutes", L.Act(lang, playerAct)))));
+            if (byPlayer.Count == 0) results.Add((false, new LateText(lang => L.T(lang, "auto.noroutes", L.Act(lang, playerAct)))));
             foreach (var act in byPlayer)
                 if (!targets.Contains(act)) targets.Add(act);
         }
@@ -173,7 +173,7 @@ internal static class AutoStart
             if (Starter.AutoCount() >= maxTotal)
             {
                 var total = Starter.AutoCount();
-                Results.Add((false, new LateText(lang => L.T(lang, "auto.maxtotal", total, maxTotal))));
+                results.Add((false, new LateText(lang => L.T(lang, "auto.maxtotal", total, maxTotal))));
                 // Once the total limit is hit, no later act can start, so the loop ends instead of
                 // continuing.
                 break;
@@ -181,7 +181,7 @@ internal static class AutoStart
             if (Starter.AutoCount(act) >= maxPerAct)
             {
                 var inAct = Starter.AutoCount(act);
-                Results.Add((false, new LateText(lang => L.T(lang, "auto.maxact", L.Act(lang, act), inAct, maxPerAct))));
+                results.Add((false, new LateText(lang => L.T(lang, "auto.maxact", L.Act(lang, act), inAct, maxPerAct))));
                 continue;
             }
             var ofAct = routes.FindAll(r => Serves(r, act));
@@ -199,7 +199,7 @@ internal static class AutoStart
             }
             if (free.Count == 0)
             {
-                Results.Add((false, new LateText(lang => L.T(lang, "auto.busy", L.Act(lang, act)))));
+                results.Add((false, new LateText(lang => L.T(lang, "auto.busy", L.Act(lang, act)))));
                 continue;
             }
             // Picks one of the free routes of this act.
@@ -209,16 +209,16 @@ internal static class AutoStart
             // tried again next tick.
             if (!Starter.TryStart(em, pick, Entity.Null, out var reason, true, act,
                     $", picked from {free.Count} free: {RouteLogic.Groups(freeSnaps)}, this one {RouteLogic.Group(freeSnaps[idx])}"))
-            { Results.Add((false, reason)); continue; }
+            { results.Add((false, reason)); continue; }
             var stops = Routes.StopsOf(em, pick.Patrol);
             LastStart[act] = now;
             // Recorded by the snap's ident, which Choose reads back on later picks.
             LastRouteStart[freeSnaps[idx].Ident] = now;
             // The count is copied into a local before the text lambda, which is formatted later.
             var freeCount = free.Count;
-            Results.Add((true, new LateText(lang => L.T(lang, "auto.started", Routes.Name(lang, pick), L.Act(lang, act),
+            results.Add((true, new LateText(lang => L.T(lang, "auto.started", Routes.Name(lang, pick), L.Act(lang, act),
                 freeCount, Routes.StopText(lang, stops)))));
         }
-        return Results;
+        return results;
     }
 }

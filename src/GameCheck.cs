@@ -72,8 +72,8 @@ internal static class GameCheck
         {
             Field(typeof(UnitCompositionGroupUnitEntry), "Unit", typeof(Stunlock.Core.PrefabGUID), missing);
             Field(typeof(UnitCompositionGroupUnitEntry), "IsVBloodUnit", typeof(bool), missing);
-            var ut = typeof(UnitCompositionGroupUnitEntry).GetField("UnitBaseStatsType");
-            if (ut == null || !ut.FieldType.IsEnum)
+            var statsType = typeof(UnitCompositionGroupUnitEntry).GetField("UnitBaseStatsType");
+            if (statsType == null || !statsType.FieldType.IsEnum)
                 missing.Add("UnitCompositionGroupUnitEntry.UnitBaseStatsType");
         }
         if (stops)

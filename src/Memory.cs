@@ -24,7 +24,7 @@ static class Memory
 	static readonly TimeSpan Every = TimeSpan.FromMinutes(10);
 
 	// The totals as of the last line, so the figures in brackets give what changed since then.
-	static DateTime _next  = DateTime.UtcNow.AddMinutes(10);
+	static DateTime _next  = DateTime.UtcNow + Every;
 	/// <summary>
 	/// These start at zero, so the first line's brackets count from the start.
 	/// </summary>
@@ -82,14 +82,14 @@ static class Memory
 		}
 
 		// The game's own heap.
-		string mine;
+		string heap;
 		// Passing false reads the heap size without forcing a collection first.
-		try { mine = $"{Il2CppSystem.GC.GetTotalMemory(false) >> 20} MB"; }
-		catch (Exception error) { mine = "unknown (" + error.GetType().Name + ")"; }
+		try { heap = $"{Il2CppSystem.GC.GetTotalMemory(false) >> 20} MB"; }
+		catch (Exception error) { heap = "unknown (" + error.GetType().Name + ")"; }
 
 		var (pending, late, stuck) = Doomed.Counts(now);
 
-		Plugin.Info($"CarriageTracker memory: {whole}; game heap {mine}, plugins' .NET heap {GC.GetTotalMemory(false) >> 20} MB; " +
+		Plugin.Info($"CarriageTracker memory: {whole}; game heap {heap}, plugins' .NET heap {GC.GetTotalMemory(false) >> 20} MB; " +
 			$"world objects {MemoryWatch.ObjectsText()}; mod: caravans {Tracker.Current.Count}, starts {Starter.RunCount}; " +
 			$"icons on caravans {Icons.Live} of {Icons.InWorld} (made {Icons.Made - _iconsMade}, removed {Icons.Dropped - _iconsDropped}{Why(Icons.DroppedBy, _iconsBy)}); " +
 			$"markers the mod's {Proxies.Live} of {Proxies.InWorld} (made {Proxies.Made - _markersMade}, removed {Proxies.Dropped - _markersDropped}{Why(Proxies.DroppedBy, _markersBy)}; " +

@@ -88,20 +88,20 @@ public static class MemoryLogic
     private static bool Grew(IReadOnlyList<long> mb, long step, long minute)
     {
         // At least two samples are needed, and the newest must be a real reading.
-        int last = mb.Count;
-        if (last < 2 || mb[last - 1] <= 0) return false;
+        int count = mb.Count;
+        if (count < 2 || mb[count - 1] <= 0) return false;
 
         // The step test compares the two newest samples. The heap passes long.MaxValue here, so
         // only the minute test can trip it; for the working set, 400 then 500 MB trips it.
-        if (mb[last - 2] > 0 && mb[last - 1] - mb[last - 2] >= step) return true;
+        if (mb[count - 2] > 0 && mb[count - 1] - mb[count - 2] >= step) return true;
 
-        long max = 0;
-        // The loop stops at the first positive reading among all but the newest, so max is the
+        long oldest = 0;
+        // The loop stops at the first positive reading among all but the newest, so oldest is the
         // oldest real sample, up to a minute back, not the largest. Heap [200, 0, 230, 255] gives
-        // max 200 and growth 55, which passes the 50 limit.
-        for (int i = 0; i < last - 1 && max <= 0; max = mb[i], i++) ;
-        // max <= 0 is a first sample with nothing counted, and that is growth out of thin air.
-        return max > 0 && mb[last - 1] - max >= minute;
+        // oldest 200 and growth 55, which passes the 50 limit.
+        for (int i = 0; i < count - 1 && oldest <= 0; oldest = mb[i], i++) ;
+        // oldest <= 0 is a first sample with nothing counted, and that is growth out of thin air.
+        return oldest > 0 && mb[count - 1] - oldest >= minute;
     }
 
     /// <summary>

@@ -105,7 +105,7 @@ internal static class MemoryWatch
     {
         list.Add(mb);
         // Seven readings ten seconds apart span about a minute.
-        if (list.Count > 7) list.RemoveAt(0);
+        if (list.Count > MemoryLogic.Kept) list.RemoveAt(0);
     }
     // The last two readings and, with three or more, how long ago the oldest kept one was and what it was.
     private static string Was(List<long> list)
@@ -122,13 +122,12 @@ internal static class MemoryWatch
     {
         var now = DateTime.UtcNow;
         if (now < _next) return;
-        double six = 10;
         // If this Tick runs 3 s after _next, the reading covered 13 s, the span the log counts
         // below cover.
-        double since = six + (now - _next).TotalSeconds;        // how long the last reading covered
+        double since = MemoryLogic.SampleSeconds + (now - _next).TotalSeconds;        // how long the last reading covered
         // Counted from now, not from the old _next, so a late Tick never causes a burst of
         // catch-up samples.
-        _next = now.AddSeconds(six);
+        _next = now.AddSeconds(MemoryLogic.SampleSeconds);
 
         long heap = 0, ram = 0;
         // A failed read keeps 0 as the reading, so the three lists stay in step.
@@ -137,7 +136,7 @@ internal static class MemoryWatch
         Keep(_heap, heap);
         Keep(_ram, ram);
         _at.Add(now);
-        if (_at.Count > 7) _at.RemoveAt(0);
+        if (_at.Count > MemoryLogic.Kept) _at.RemoveAt(0);
 
         // Taken on every sample, the first five minutes included, so each count covers only the
         // last interval; null when no counter is set.
@@ -150,7 +149,7 @@ internal static class MemoryWatch
         _workMs = 0; _longestMs = 0; _longestGapMs = 0;
 
         // The collector's runs since the last sample.
-        int collectedHow = -1;
+        int collectorRuns = -1;
         if (!_noCollections)
         {
             try
@@ -158,7 +157,7 @@ internal static class MemoryWatch
                 int c = Il2CppSystem.GC.CollectionCount(0);
                 // The first successful read only sets the reference, so the interval's count stays
                 // unknown (-1).
-                if (_collections >= 0) collectedHow = c - _collections;
+                if (_collections >= 0) collectorRuns = c - _collections;
                 _collections = c;
             }
             catch { _noCollections = true; }
@@ -172,9 +171,9 @@ internal static class MemoryWatch
             if (Caravans.ServerWorld() == null) return;
             _worldSince = now;
         }
-        if ((now - _worldSince).TotalSeconds < 300) return;
+        if ((now - _worldSince).TotalSeconds < MemoryLogic.QuietAfterStartSeconds) return;
         // Seconds since the plugin loaded, the time the budgets are given.
-        double eleven = (now - Origin).TotalSeconds;
+        double sinceLoad = (now - Origin).TotalSeconds;
         bool heapRun = MemoryLogic.HeapJump(_heap);
         bool ramRun = MemoryLogic.RamJump(_ram);
         bool flood = MemoryLogic.Flood(logTotal);
@@ -182,19 +181,19 @@ internal static class MemoryWatch
         {
             // While nothing grows, the quiet heap is kept current unless a heap line is open, and the
             // object counts are taken at most every ten minutes while no line is open.
-            if (!_heapLines.Open(eleven)) { _quietHeap = MemoryLogic.Quiet(_heap); _collected = false; }
+            if (!_heapLines.Open(sinceLoad)) { _quietHeap = MemoryLogic.Quiet(_heap); _collected = false; }
             // _nextBase moves only when the counts are taken, so an open line postpones them
             // rather than skipping them; a failed count leaves the previous one.
-            if (now >= _nextBase && !_heapLines.Open(eleven) && !_otherLines.Open(eleven)) { _nextBase = now.AddMinutes(10); try { _base = Objects(); } catch { } }
+            if (now >= _nextBase && !_heapLines.Open(sinceLoad) && !_otherLines.Open(sinceLoad)) { _nextBase = now.AddMinutes(10); try { _base = Objects(); } catch { } }
             return;
         }
 
         // Only a line the budgets allow goes out.
-        bool heapAlarm = heapRun && _heapLines.Alarm(eleven);
+        bool heapAlarm = heapRun && _heapLines.Alarm(sinceLoad);
         bool alarm = heapAlarm;
         // Evaluated whatever the heap result, so this budget is asked on every run of process
         // growth or flood.
-        if ((ramRun || flood) && _otherLines.Alarm(eleven)) alarm = true;
+        if ((ramRun || flood) && _otherLines.Alarm(sinceLoad)) alarm = true;
         if (!alarm) return;
 
         var lines = heapAlarm ? _heapLines.Lines : _otherLines.Lines;
@@ -248,10 +247,10 @@ internal static class MemoryWatch
         // show before that.
         string when = _base.Total > 0 ? $" (when quiet: {_base.Total}, from prefabs {_base.Prefab}, networked {_base.Networked})" : "";
         string msg =
-            $"CarriageTracker memory watch, line {lines} of {20} ({string.Join(", ", why)}): "
+            $"CarriageTracker memory watch, line {lines} of {MemoryLogic.LinesPerIncident} ({string.Join(", ", why)}): "
             + $"game heap {Was(_heap)} (quiet {(_quietHeap > 0 ? _quietHeap.ToString() : "unknown")}), process in RAM {Was(_ram)}, "
             + $"plugins' .NET heap {GC.GetTotalMemory(false) >> 20} MB{forced}; "
-            + $"collector runs in the interval {(collectedHow < 0 ? "unknown" : collectedHow.ToString())}, {UnityText()}; "
+            + $"collector runs in the interval {(collectorRuns < 0 ? "unknown" : collectorRuns.ToString())}, {UnityText()}; "
             + $"players online {PlayersText()}; newest save {SaveText()}; "
             + $"world objects {ObjectsText()}{when}; "
             + $"log lines in the last {Math.Round(since)} s: {LogText(log, logTotal)}; "
@@ -270,7 +269,7 @@ internal static class MemoryWatch
     private static string Mb(Func<long> read)
     {
         // Bytes to MB by shifting: 3,221,225,472 bytes gives 3072.
-        try { long bytes = read(); return (bytes >> 20).ToString(); } catch (Exception e) { return "unknown (" + e.GetType().Name + ")"; }
+        try { return (read() >> 20).ToString(); } catch (Exception e) { return "unknown (" + e.GetType().Name + ")"; }
     }
     private static string Text(Func<string> read)
     {

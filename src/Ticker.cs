@@ -31,10 +31,10 @@ public class Ticker : MonoBehaviour
     public void Update()
     {
         if (Stopped) return;
-        long ini = Stopwatch.GetTimestamp();
-        MemoryWatch.FrameStart(ini);
+        long start = Stopwatch.GetTimestamp();
+        MemoryWatch.FrameStart(start);
         Work();
-        MemoryWatch.Frame((Stopwatch.GetTimestamp() - ini) * 1000.0 / Stopwatch.Frequency);
+        MemoryWatch.Frame((Stopwatch.GetTimestamp() - start) * 1000.0 / Stopwatch.Frequency);
     }
 
     private static void Work()
