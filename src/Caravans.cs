@@ -248,7 +248,7 @@ internal static class Caravans
         var horsePos = linked ? PositionOf(em, horse) : default(float3);
         // With no live horse the distance passed on is float.MaxValue. A cart without carriage
         // data counts as not pulled, and so as an orphan when on the map.
-        return CaravanRules.Pulled(linked, linked && OnMap(horsePos), linked ? Dist2(horsePos, cartPos) : float.MaxValue, move);
+        return CaravanRules.Pulled(linked, linked && OnMap(horsePos), linked ? FlatDistance(horsePos, cartPos) : float.MaxValue, move);
     }
 
     public static List<Caravan> Build(List<Found> found)
@@ -266,7 +266,7 @@ internal static class Caravans
         foreach (var cart in carts)
         {
             // A container of the same route right beside the cart.
-            var near = containers.Exists(c => c.Route == cart.Route && Dist2(c.Pos, cart.Pos) < 15f);
+            var near = containers.Exists(c => c.Route == cart.Route && FlatDistance(c.Pos, cart.Pos) < 15f);
             if (!CaravanRules.ShowCart(OnMap(cart.Pos), near, cart.Status, cart.Orphan))
             {
                 continue;
@@ -363,7 +363,7 @@ internal static class Caravans
         return Has<Translation>(em, entity) ? em.GetComponentData<Translation>(entity).Value : float3.zero;
     }
 
-    public static float Dist2(float3 a, float3 b) => math.distance(new float2(a.x, a.z), new float2(b.x, b.z));
+    public static float FlatDistance(float3 a, float3 b) => math.distance(new float2(a.x, a.z), new float2(b.x, b.z));
 
     public static string Direction(Lang lang, float dx, float dz)
     {

@@ -71,20 +71,20 @@ namespace CarriageTracker
                     var pos_text = "";
                     string cmd = ".cv m";
                     var me = u.LocalCharacter.GetEntityOnServer();
-                    // Without a character entity there is no position. d2 stays float.MaxValue, so
+                    // Without a character entity there is no position. dist stays float.MaxValue, so
                     // the nearby filter always drops such players, and otherwise they get the
                     // plain ".cv m" with no position text.
                     bool press = em.Exists(me);
                     float3 my = press ? Caravans.PositionOf(em, me) : float3.zero;
-                    float d2 = press ? Caravans.Dist2(pos, my) : float.MaxValue;
-                    // The value Dist2 returns is compared directly with the radius.
-                    if (nearby && d2 > radius) continue;
+                    float dist = press ? Caravans.FlatDistance(pos, my) : float.MaxValue;
+                    // The flat distance is compared directly with the radius.
+                    if (nearby && dist > radius) continue;
                     var lang = Lang.Of(u.PlatformId);
                     string who = Routes.Name(lang, route, patrol) + (acts.Count > 0 ? " (" + L.ActList(lang, acts) + ")" : "");
                     string title = $"<color={titleColor}><b>{L.T(lang, "announce.title", who)}</b></color>";
                     if (press)
                     {
-                        string where = L.T(lang, "announce.where", Math.Round(d2), Caravans.Direction(lang, pos.x - my.x, pos.z - my.z));
+                        string where = L.T(lang, "announce.where", Math.Round(dist), Caravans.Direction(lang, pos.x - my.x, pos.z - my.z));
                         // The localized position text gets its first character upper-cased, and an
                         // empty text stays empty.
                         pos_text = (where.Length > 0 ? char.ToUpperInvariant(where[0]) + where.Substring(1) : where) + " ";
@@ -112,7 +112,7 @@ namespace CarriageTracker
             // Tracker.Current already holds this check's list, because Announce runs after
             // MakeList. Carts are matched by their Target entity. With distances 40, 10 and 25 the
             // sorted order is 10, 25, 40, so a cart at 40 gets number 3.
-            foreach (var c in Tracker.Current) all.Add((Caravans.Dist2(c.Pos, me), c.Target));
+            foreach (var c in Tracker.Current) all.Add((Caravans.FlatDistance(c.Pos, me), c.Target));
             all.Sort((a, b) => a.d.CompareTo(b.d));
             for (int i = 0; i < all.Count; i++) if (all[i].target == cart) return i + 1;
             return 0;

@@ -37,7 +37,7 @@ public class Commands
 
     /// <summary>
     /// Returns null after replying when the world is missing or the tracker data is not fresh.
-    /// Entries are ordered by ascending Dist2 from the sender, and the direction points from the
+    /// Entries are ordered by ascending FlatDistance from the sender, and the direction points from the
     /// sender to the caravan in the x/z plane.
     /// </summary>
     static List<(Caravans.Caravan Route, float Dist, string Dir)>? Sorted(ChatCommandContext ctx, out EntityManager em)
@@ -53,7 +53,7 @@ public class Commands
         var me = Caravans.PositionOf(em, ctx.Event.SenderCharacterEntity);
         var list = new List<(Caravans.Caravan, float, string)>();
         foreach (var c in Tracker.Current)
-            list.Add((c, Caravans.Dist2(c.Pos, me), Caravans.Direction(c.Pos.x - me.x, c.Pos.z - me.z)));
+            list.Add((c, Caravans.FlatDistance(c.Pos, me), Caravans.Direction(c.Pos.x - me.x, c.Pos.z - me.z)));
         // List.Sort is unstable, so caravans at equal distance may swap places between calls.
         list.Sort((a, b) => a.Item2.CompareTo(b.Item2));
         return list;
@@ -141,7 +141,7 @@ public class Commands
         var pos = Caravans.PositionOf(em, r.Patrol);
         var me = Caravans.PositionOf(em, ctx.Event.SenderCharacterEntity);
         SetMarker(ctx, em, pos);
-        ctx.Reply(L.T("routemark.ok", Routes.Name(r), Math.Round(Caravans.Dist2(pos, me)), Caravans.Direction(pos.x - me.x, pos.z - me.z)));
+        ctx.Reply(L.T("routemark.ok", Routes.Name(r), Math.Round(Caravans.FlatDistance(pos, me)), Caravans.Direction(pos.x - me.x, pos.z - me.z)));
     }
 
     static bool RouteCommandAllowed(ChatCommandContext ctx)
@@ -173,7 +173,7 @@ public class Commands
                 act.Level, L.ActList(act.Acts), act.Manual ? L.T("routes.manual") : "",
                 Routes.Describe(em, r.Patrol),
                 Starter.IsRunning(r.Patrol) ? L.T("routes.running") : "",
-                Math.Round(Caravans.Dist2(pos, me)), Caravans.Direction(pos.x - me.x, pos.z - me.z),
+                Math.Round(Caravans.FlatDistance(pos, me)), Caravans.Direction(pos.x - me.x, pos.z - me.z),
                 stopInfo.Length > 0 ? ", " + stopInfo : "",
                 Settings.Excluded(r.Key) ? L.T("routes.excluded") : "",
                 L.Region(ActLogic.Region(r.Key))));

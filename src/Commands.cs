@@ -56,9 +56,9 @@ public class Commands
         var you = Caravans.PositionOf(em, ctx.Event.SenderCharacterEntity);
         var cars = new List<(Caravans.Caravan, float, string)>();
         foreach (var car in Tracker.Current)
-            cars.Add((car, Caravans.Dist2(car.Pos, you), Caravans.Direction(lang, car.Pos.x - you.x, car.Pos.z - you.z)));
+            cars.Add((car, Caravans.FlatDistance(car.Pos, you), Caravans.Direction(lang, car.Pos.x - you.x, car.Pos.z - you.z)));
 
-        // Sorted in ascending Dist2, so index 0 is the nearest. Mark sorts again from the player's
+        // Sorted in ascending FlatDistance, so index 0 is the nearest. Mark sorts again from the player's
         // position at that moment, so if the player moved or a new check ran after list, the same
         // number can pick another caravan.
         cars.Sort((a, b) => a.Item2.CompareTo(b.Item2));
@@ -129,7 +129,7 @@ public class Commands
         var pos = Caravans.PositionOf(em, route.Patrol);
         var you = Caravans.PositionOf(em, ctx.Event.SenderCharacterEntity);
         SetMarker(ctx, em, pos);
-        ctx.Reply(L.T(lang, "routemark.ok", Routes.Name(lang, route), Math.Round(Caravans.Dist2(pos, you)),
+        ctx.Reply(L.T(lang, "routemark.ok", Routes.Name(lang, route), Math.Round(Caravans.FlatDistance(pos, you)),
             Caravans.Direction(lang, pos.x - you.x, pos.z - you.z)));
     }
 
@@ -166,7 +166,7 @@ public class Commands
                 act.Level, L.ActList(lang, act.Acts),
                 act.Manual ? L.T(lang, "routes.manual") : "", Routes.Describe(lang, em, route.Patrol),
                 Starter.IsRunning(route.Patrol) ? L.T(lang, "routes.running") : "",
-                Math.Round(Caravans.Dist2(rp, pos)),
+                Math.Round(Caravans.FlatDistance(rp, pos)),
                 Caravans.Direction(lang, rp.x - pos.x, rp.z - pos.z),
                 stop.Length > 0 ? ", " + stop : "",
                 Settings.Excluded(route.Key) ? L.T(lang, "routes.excluded") : "",

@@ -242,7 +242,7 @@ internal static class Proxies
                 {
                     var age = MadeAt.TryGetValue(Key(p), out var born) ? (TimeSpan?)(now - born) : null;
                     moved = IconLogic.MovedFar(caravan!.Frozen,
-                        Caravans.Dist2(Caravans.PositionOf(em, p), caravan.Pos), age);
+                        Caravans.FlatDistance(Caravans.PositionOf(em, p), caravan.Pos), age);
                 }
                 var (act, why) = IconLogic.ForMarker(f with
                 {

@@ -277,7 +277,7 @@ internal static class Proxies {
                 if (caravanLive && currentKind) {
                     // Age is null for a proxy absent from MadeAt, such as a foreign one.
                     TimeSpan? age = MadeAt.TryGetValue(Key(p), out DateTime madeAt) ? now - madeAt : null;
-                    movedFar = IconLogic.MovedFar(c.Frozen, Caravans.Dist2(Caravans.PositionOf(em, p), c.Pos), age,
+                    movedFar = IconLogic.MovedFar(c.Frozen, Caravans.FlatDistance(Caravans.PositionOf(em, p), c.Pos), age,
                         S.ByHand.Contains(Key(p)));
                 }
                 (IconAct act, DropWhy why) = IconLogic.ForMarker(facts with {

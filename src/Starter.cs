@@ -638,7 +638,7 @@ namespace CarriageTracker
             if (state.Phase == RunPhase.Waking)
             {
                 Progress? stops = Routes.StopsOf(em, run.Patrol);
-                float dist = Caravans.Dist2(pos, run.StartPos);
+                float dist = Caravans.FlatDistance(pos, run.StartPos);
                 var spawner = em.GetComponentData<UnitCompositionSpawner>(run.Patrol);
                 string wakeState = spawner.SpawnerState.ToString();
                 WakeStep wake = RunLogic.ReadyToArm(state, now, Routes.MoveStatus(em, run.Patrol) == "WaitForDespawn",
@@ -685,7 +685,7 @@ namespace CarriageTracker
                 Chat.Send(em, run.User, lang => L.T(lang, "start.spawned", Routes.Name(lang, run.Route, run.Patrol)));
                 Progress? at = Routes.StopsOf(em, run.Patrol);
                 float3 spawnPos = Caravans.PositionOf(em, units[0]);
-                float dist = Caravans.Dist2(spawnPos, run.StartPos);
+                float dist = Caravans.FlatDistance(spawnPos, run.StartPos);
                 string where = $"CarriageTracker start: {Id(run)}: squad appeared at stop {at?.Log} at ({Math.Round(spawnPos.x)}, {Math.Round(spawnPos.z)}), " +
                                $"{Math.Round(dist)} m from where the route stood, " +
                                $"{Math.Round((now - state.Started).TotalSeconds)} s after the start";
@@ -1530,13 +1530,13 @@ namespace CarriageTracker
             {
                 double waited = (now - t.CartLostAt).TotalSeconds;
                 Entity bagEntity = Entity.Null;
-                // Example: two new containers at Dist2 values 12 and 8 from CartPos give the one
+                // Example: two new containers at FlatDistance values 12 and 8 from CartPos give the one
                 // at 8; one at 25 is ignored.
                 float best = 20f;                                             // the container is at the cart's spot
                 foreach (Caravans.Found f in Caravans.FastScan(em, prefabs, out _))
                     if (f.Kind == Kind.Container && !t.OldContainers.Contains(Key(f.Entity)))
                     {
-                        float d = Caravans.Dist2(f.Pos, t.CartPos);
+                        float d = Caravans.FlatDistance(f.Pos, t.CartPos);
                         if (d < best) { best = d; bagEntity = f.Entity; }
                     }
                 if (bagEntity != Entity.Null)

@@ -307,7 +307,7 @@ namespace ProjectM
             distance = float.MaxValue;
             foreach (var e in Em.CreateEntityQuery(type).ToEntityArray(Allocator.Temp))
             {
-                float d = Place.Dist2(Place.Of(Em, e), at);
+                float d = Place.FlatDistance(Place.Of(Em, e), at);
                 if (d < distance) { distance = d; best = e; }
             }
             return best;

@@ -25,7 +25,7 @@ namespace ProjectM.Gameplay.Systems
             if (em.HasComponent<LocalToWorld>(e)) em.SetComponentData(e, new LocalToWorld { Value = float4x4.Translate(pos) });
         }
 
-        public static float Dist2(float3 a, float3 b) => math.distance(new float2(a.x, a.z), new float2(b.x, b.z));
+        public static float FlatDistance(float3 a, float3 b) => math.distance(new float2(a.x, a.z), new float2(b.x, b.z));
 
         /// <summary>Where the connected players' characters stand, read once for a frame's checks.</summary>
         public static List<float3> Players(EntityManager em)
@@ -41,7 +41,7 @@ namespace ProjectM.Gameplay.Systems
         }
 
         /// <summary>Whether one of the players stands within the range.</summary>
-        public static bool PlayerNear(List<float3> players, float3 pos, float range) => players.Exists(p => Dist2(p, pos) <= range);
+        public static bool PlayerNear(List<float3> players, float3 pos, float range) => players.Exists(p => FlatDistance(p, pos) <= range);
 
         /// <summary>Every entity with the components, disabled ones too.</summary>
         public static NativeArray<Entity> AllWith(EntityManager em, params ComponentType[] types)
