@@ -15,7 +15,9 @@ public class IconTests
         server.Send("join Ann admin");
         server.Ask(".cv stats", @"Ann: Mode direct\. .*Carriages: 1, empty containers: 0, frozen without players: 1\.");
 
-        // The marker of the old kind goes with its icon, and one of the new kind is made.
+        // The marker of the old kind goes with its icon, and one of the new kind is made. A frame
+        // first, for the game to give the marker the last check made its icon.
+        server.Send("wait 1");
         server.Ask(".cv icon unknown", @"Ann: Carriage icon: MapIcon_Unknown \(-1443504104\)\. .*Icons added: 1, removed: 1\.");
         server.Send(".cv start 2");
         server.WaitFor(@"caravan BanditCopper set out");
