@@ -616,8 +616,7 @@ namespace CarriageTracker
                     if (Kept.Contains(key) && timed)
                     {
                         // A null result leaves the end time as it was.
-                        var b = LootLogic.EmptiedEndTime(now, life.EndTime);
-                        if (b is double cut)
+                        if (LootLogic.EmptiedEndTime(now, life.EndTime) is double cut)
                         {
                             life.EndTime = cut;
                             em.SetComponentData(f.Entity, life);
